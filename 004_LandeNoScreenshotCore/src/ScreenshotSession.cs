@@ -1,0 +1,8 @@
+namespace LandeNo.Screenshot.Core;
+
+public enum Tool { Arrow, Rectangle, Line, Pen, Text, Mosaic, Blur, SolidCover, Image }
+public enum TrialStatus { Available, Active, Expired, ClockError, Unavailable }
+/// <summary>
+/// Results of ScrollStitcher.Append; only Added changes the stitched output.
+/// </summary>
+public enum StitchOutcome { Added, Unchanged, NoReliableOverlap, LimitReached }

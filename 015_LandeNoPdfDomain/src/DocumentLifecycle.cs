@@ -1,0 +1,15 @@
+namespace LandeNo.Pdf.Domain;
+
+/// <summary>
+/// States a document moves through from opening to closing.
+/// </summary>
+public enum DocumentLifecycle
+{
+    Opening,
+    PasswordRequired,
+    Ready,
+    Saving,
+    ExternalConflict,
+    Faulted,
+    Closing,
+}

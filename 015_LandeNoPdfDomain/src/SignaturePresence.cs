@@ -1,0 +1,11 @@
+namespace LandeNo.Pdf.Domain;
+
+/// <summary>
+/// Unknown is the first member and so the default value.
+/// </summary>
+public enum SignaturePresence
+{
+    Unknown,
+    None,
+    Present
+}
