@@ -87,6 +87,9 @@ public sealed record DocumentSnapshot
 
 public sealed class DomainInvariantException : Exception
 {
+    public DomainInvariantException(DomainErrorCode code)
+        : base($"Domain invariant violated: {code}.") => Code = code;
+
     public DomainErrorCode Code { get; }
 }
 

@@ -8,8 +8,10 @@ public enum DocumentLifecycle
     Opening,
     PasswordRequired,
     Ready,
+    Editing = Ready,
     Saving,
     ExternalConflict,
     Faulted,
     Closing,
+    SourceIntegrityFailure,
 }

@@ -12,5 +12,6 @@ public enum DomainErrorCode
     UnknownSourceAsset,
     SourcePageOutOfRange,
     InvalidTargetIndex,
-    InvalidOperation
+    InvalidOperation,
+    InvalidTransition
 }

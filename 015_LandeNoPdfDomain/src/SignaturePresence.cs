@@ -7,5 +7,7 @@ public enum SignaturePresence
 {
     Unknown,
     None,
-    Present
+    Present,
+    SignaturesPresent = Present,
+    Signed = Present
 }
