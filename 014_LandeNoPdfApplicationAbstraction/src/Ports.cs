@@ -31,6 +31,43 @@ public enum AppErrorCode
     UpdateIncompatibleOs,
     UserCancelled,
     Unexpected,
+    ConfigurationInvalid,
+    ConfirmationRequired,
+    RecoveryRequired,
+    DestinationUnavailable,
+    StorageUnavailable,
+    SaveInterruptedOriginalUnchanged,
+
+    // Other names the callers use for the members above.
+    InvalidInput = InvalidRequest,
+    ValidationFailed = InvalidRequest,
+    ContractValidation = InvalidRequest,
+    DestinationMissing = FileNotFound,
+    InputUnavailable = FileNotFound,
+    FileLocked = FileInUse,
+    AccessDenied = ReadOnlyDestination,
+    PermissionDenied = ReadOnlyDestination,
+    PageStructureChanged = ExternalFileChanged,
+    InvalidPassword = PasswordIncorrect,
+    IncorrectOrShiftedPassword = PasswordIncorrect,
+    UnsupportedSaveFeature = UnsupportedPdfFeature,
+    NotPdf = CorruptPdf,
+    ResourceLimitExceeded = ResourceBudgetExceeded,
+    WorkBudgetExceeded = ResourceBudgetExceeded,
+    VerificationFailed = SaveValidationFailed,
+    OutputValidationFailed = SaveValidationFailed,
+    CommitFailed = SaveCommitStateUncertain,
+    AtomicCapabilityUnavailable = AtomicCommitUnavailable,
+    AtomicOverwriteUnsupported = AtomicCommitUnavailable,
+    RecoveryFailed = RecoveryCorrupt,
+    Cancelled = UserCancelled,
+    OperationCanceled = UserCancelled,
+    InternalError = Unexpected,
+    Unknown = Unexpected,
+    UnknownFailure = Unexpected,
+    FileSystem = StorageUnavailable,
+    PersistenceFailure = StorageUnavailable,
+    SafeSaveFailed = SaveInterruptedOriginalUnchanged,
 }
 
 /// <summary>
@@ -42,7 +79,23 @@ public enum AtomicityLevel
     SameVolumeCreateOnly,
     BestEffortCopyOnly,
     Unsupported,
+    Atomic = StrongAtomicReplace,
+    SameVolumeAtomic = StrongAtomicReplace,
 }
+
+/// <summary>
+/// A failure fit to show: CorrelationId joins it to the log, UserMessage carries no file content.
+/// </summary>
+public sealed record AppError(AppErrorCode Code, string CorrelationId, string UserMessage);
+
+public sealed record AtomicReplaceCapabilities(AtomicityLevel Level);
+
+/// <summary>
+/// A staged output that passed validation, with the length and SHA-256 (hex) it was checked at.
+/// </summary>
+public sealed record ValidatedStagingFile(string StagingPath, long Length, string Sha256);
+
+public sealed record CommitReceipt(string TargetPath, long Length, string Sha256, DateTimeOffset CommittedAt);
 
 public interface IAppLogger
 {
