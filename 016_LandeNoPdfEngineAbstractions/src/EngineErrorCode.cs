@@ -21,5 +21,27 @@ public enum EngineErrorCode
     MalformedResponse,
     ProtocolMismatch,
     OutputValidationFailed,
-    Unexpected
+    Unexpected,
+    MemoryLimitExceeded,
+    EngineUnavailable,
+    OperationInterrupted,
+    PageOutOfRange,
+    PageIndexDrifted,
+    UnsafeOutputPath,
+
+    // Other names the back ends and callers use for the members above.
+    WrongPassword = PasswordIncorrect,
+    InvalidPassword = PasswordIncorrect,
+    PasswordMismatch = PasswordIncorrect,
+    CorruptDocument = CorruptPdf,
+    TruncatedDocument = CorruptPdf,
+    NotPdf = CorruptPdf,
+    UnsupportedEncryption = UnsupportedFeature,
+    UnsupportedOrUnsafeFeature = UnsupportedFeature,
+    BudgetExceeded = ResourceBudgetExceeded,
+    ResourceLimitExceeded = ResourceBudgetExceeded,
+    WorkBudgetExceeded = ResourceBudgetExceeded,
+    DocumentLimitExceeded = ResourceBudgetExceeded,
+    DeadlineExceeded = Timeout,
+    InternalFailure = Unexpected,
 }
