@@ -89,6 +89,12 @@ public static class WorkerProtocol
 [JsonConverter(typeof(JsonStringEnumConverter<WorkerErrorCode>))]
 public enum WorkerErrorCode {
     InvalidRequest, ProtocolMismatch, UnsupportedOperation, FileNotFound, PasswordRequired, PasswordIncorrect,
-    CorruptPdf, ResourceBudgetExceeded, Cancelled, Timeout, NativeFailure, BufferBoundsInvalid, OutputValidationFailed, InternalError }
+    CorruptPdf, ResourceBudgetExceeded, Cancelled, Timeout, NativeFailure, BufferBoundsInvalid, OutputValidationFailed, InternalError,
+    WorkerCrashed,
+    // Names the workers and the client use for the members above.
+    MalformedEnvelope = InvalidRequest, WrongPassword = PasswordIncorrect, DocumentPasswordIncorrect = PasswordIncorrect,
+    DocumentPasswordRequired = PasswordRequired, EmptyDocument = CorruptPdf, UnsupportedDocument = CorruptPdf,
+    SoftMemoryBudgetExceeded = ResourceBudgetExceeded, EngineExecutionFailed = NativeFailure, MalformedFrame = BufferBoundsInvalid,
+    InternalFailure = InternalError }
 public sealed record BuildCopyPayload(string SourcePath, string PasswordBase64, string OutputStagingPath, int[]? SourcePageIndices = null, int[]? PageRotationsQuarterTurns = null);
 public sealed record BuildCopyResultPayload(string StagingPath, long Length, string Sha256);

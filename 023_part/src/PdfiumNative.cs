@@ -78,7 +78,7 @@ internal static partial class PdfiumNative
     /// null pointer.
     /// </summary>
     [LibraryImport(Dll)]
-    internal static unsafe partial IntPtr FPDF_LoadDocument([MarshalUsing(typeof(UTF8StringMarshaller))] string filePath, [MarshalUsing(typeof(UTF8StringMarshaller))] string? password);
+    internal static unsafe partial IntPtr FPDF_LoadDocument([MarshalUsing(typeof(Utf8StringMarshaller))] string filePath, [MarshalUsing(typeof(Utf8StringMarshaller))] string? password);
 
 
     [DllImport(Dll, ExactSpelling = true)]

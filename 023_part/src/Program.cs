@@ -130,7 +130,10 @@ internal sealed class PdfiumWorker : IWorkerRequestHandler, IAsyncDisposable
         cancellationToken.ThrowIfCancellationRequested();
         var page = LoadPage(request.DocumentToken, request.PageIndex);
 
-        using var mapped = MemoryMappedFile.OpenExisting(request.Bitmap.MapName, MemoryMappedFileRights.ReadWrite);
+        // A rooted MapName is a file that backs the map, where named maps are not supported.
+        using var mapped = Path.IsPathFullyQualified(request.Bitmap.MapName)
+            ? MemoryMappedFile.CreateFromFile(request.Bitmap.MapName, FileMode.Open, null, 0, MemoryMappedFileAccess.ReadWrite)
+            : MemoryMappedFile.OpenExisting(request.Bitmap.MapName, MemoryMappedFileRights.ReadWrite);
         using var accessor = mapped.CreateViewAccessor(0, request.Bitmap.Capacity, MemoryMappedFileAccess.ReadWrite);
         byte* basePointer = null;
         // The pointer stays pinned until ReleasePointer, which must run even if rendering throws.
@@ -432,13 +435,14 @@ internal sealed class PdfiumWorker : IWorkerRequestHandler, IAsyncDisposable
 
     private static Exception PdfiumFailure(uint error, bool hadPassword, string path)
     {
-        // The file is scanned only for error 4, so other failures do no extra I/O.
-        var hasEncryptionMarker = error == 4u && HasEncryptionMarker(path);
+        // PDFium reports 3 for a bad format and 4 for a password. The file is scanned only for
+        // error 3, so other failures do no extra I/O.
+        var hasEncryptionMarker = error == 3u && HasEncryptionMarker(path);
         return error switch
         {
-            3u => new ProtocolValidationException(hadPassword ? WorkerErrorCode.WrongPassword : WorkerErrorCode.PasswordRequired, "PDF password is required or incorrect."),
-            4u when hasEncryptionMarker => new ProtocolValidationException(hadPassword ? WorkerErrorCode.WrongPassword : WorkerErrorCode.PasswordRequired, "PDF password is required or incorrect."),
-            4u => new ProtocolValidationException(WorkerErrorCode.EmptyDocument, "PDF format is not readable."),
+            4u => new ProtocolValidationException(hadPassword ? WorkerErrorCode.WrongPassword : WorkerErrorCode.PasswordRequired, "PDF password is required or incorrect."),
+            3u when hasEncryptionMarker => new ProtocolValidationException(hadPassword ? WorkerErrorCode.WrongPassword : WorkerErrorCode.PasswordRequired, "PDF password is required or incorrect."),
+            3u => new ProtocolValidationException(WorkerErrorCode.EmptyDocument, "PDF format is not readable."),
             5u => new ProtocolValidationException(WorkerErrorCode.UnsupportedOperation, "Unsupported PDF security scheme."),
             _ => new ProtocolValidationException(WorkerErrorCode.InternalFailure, "PDFium failed to open the document.")
         };
