@@ -1,8 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using LandeNo.ProductManifest.Contracts;
 namespace LandeNo.Packaging.Validation;
+using LandeNo.ProductManifest.Contracts;
 public sealed record ManifestValidation(bool IsValid, IReadOnlyList<string> Errors);
 public static class ProductManifestValidator
 {
