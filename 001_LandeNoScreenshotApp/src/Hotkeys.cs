@@ -19,16 +19,16 @@ public sealed class Hotkeys:IDisposable
         source.AddHook(Hook);
     }
 
-    /// <summary>Attempts to install IDs 410...412; returns false without leaving a partial set.</summary>
+    /// <summary>Attempts to install IDs 410...413; returns false without leaving a partial set.</summary>
     public bool Enable()
     {
         // Clearing first stops a repeat Enable failing on IDs it already holds.
         Disable();
-        // Virtual keys for 2, 3 and 4; 0x4003 is Ctrl+Alt without auto-repeat.
-        uint[] keys={0x32,0x33,0x34};
+        // Virtual keys for 2, 3, 4 and 5; 0x4003 is Ctrl+Alt without auto-repeat.
+        uint[] keys={0x32,0x33,0x34,0x35};
         for(int i=0;i<keys.Length;i++)
         {
-            // On the first refused key, those already taken are released, so it is all three or
+            // On the first refused key, those already taken are released, so it is all four or
             // none.
             if(!RegisterHotKey(source.Handle,410+i,0x4003,keys[i])){Disable();return false;}
             registered.Add(410+i);
@@ -44,7 +44,7 @@ public sealed class Hotkeys:IDisposable
     nint Hook(nint hwnd,int message,nint w,nint l,ref bool handled)
     {
         const int HotKey=0x0312;
-        // The action gets 0 to 2.
+        // The action gets 0 to 3: region, window, scrolling, multi-region.
         if(message==HotKey&&registered.Contains((int)w)){handled=true;action((int)w-410);}
         return 0;
     }

@@ -64,8 +64,7 @@ public sealed class SelectionSession(BitmapSource snapshot, PixelRect desktop, b
     }
     private static NativeCapture.POINT PhysicalPosition()
     {
-        NativeCapture.POINT point = default;
-        return NativeCapture.GetPhysicalCursorPos(ref point) ? point : throw new InvalidOperationException("无法读取鼠标位置。");
+        return NativeCapture.GetPhysicalCursorPos(out var point) ? point : throw new InvalidOperationException("无法读取鼠标位置。");
     }
 
     public void Begin()
@@ -170,7 +169,7 @@ public sealed class SelectionSession(BitmapSource snapshot, PixelRect desktop, b
             var measured = selection.Width <= 0 || selection.Height <= 0
                 ? Rect.Empty
                 : new Rect((selection.X - Bounds.X) * scaleX, (selection.Y - Bounds.Y) * scaleY, selection.Width * scaleX, selection.Height * scaleY);
-            var hole = measured.IsEmpty ? mask : new CombinedGeometry(GeometryCombineMode.Exclude, mask, new RectangleGeometry(measured));
+            var hole = measured.IsEmpty ? (Geometry)mask : new CombinedGeometry(GeometryCombineMode.Exclude, mask, new RectangleGeometry(measured));
             dc.DrawGeometry(new SolidColorBrush(Color.FromArgb(135, 0, 0, 0)), null, hole);
             if (!measured.IsEmpty)
                 dc.DrawRectangle(null, new Pen(Brushes.Orange, 2), measured);
