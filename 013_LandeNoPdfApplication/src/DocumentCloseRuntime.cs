@@ -15,6 +15,9 @@ public enum DocumentCloseStatus
     SaveFailed,
     RecoveryCleanupFailed,
     CloseLifecycleFailed,
+    RecoveryCleaned = Closed,
+    EngineCloseFailed = ClosedWithEngineFailure,
+    ClosedWithLifecycleWarning = ClosedWithEngineFailure,
 }
 
 /// <summary>
@@ -56,4 +59,10 @@ public enum ReaderWorkPriority
     VisibleThumbnail,
     AdjacentThumbnail,
     BackgroundSearch,
+    SourceBackground,
+    UserRequestedRerender = CurrentMainPage,
+    CurrentViewport = ExplicitNavigationPage,
+    NearbyPrefetch = AdjacentMainPage,
+    ThumbnailBackground = AdjacentThumbnail,
+    Search = BackgroundSearch,
 }

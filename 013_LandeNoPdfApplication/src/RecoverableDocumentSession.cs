@@ -116,7 +116,7 @@ public sealed class RecoverableDocumentSession
         }
         var protectedAction = RecoveryLifecycleService.ProtectAction(action, _protector);
         if (!protectedAction.IsSuccess) return Outcome<Unit, AppError>.Failure(protectedAction.Error!);
-        var payload = JsonSerializer.SerializeToElement(new { value = protectedAction.Value });
+        var payload = JsonSerializer.SerializeToElement(new { protectedEvent = protectedAction.Value });
         var record = new RecoveryRecord(_nextSequence, action.Kind, payload, RecoveryLifecycleService.PayloadHash(payload), _clock.GetUtcNow());
         var appended = await _store.AppendAsync(Session.Snapshot().RecoveryIdentity, record, cancellationToken).ConfigureAwait(false);
         // The sequence advances only on a successful append, so a failed write reuses the same
