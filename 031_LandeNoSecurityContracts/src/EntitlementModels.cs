@@ -10,7 +10,11 @@ public enum EntitlementKind
 public enum CommercialCapability
 {
     ViewExistingDocuments,
-    ProduceOrModifyOutput
+    ProduceOrModifyOutput,
+
+    // Other names the callers use for the members above.
+    Editing = ProduceOrModifyOutput,
+    SaveAndExport = ProduceOrModifyOutput
 }
 
 public enum EntitlementLifecycleState
@@ -23,7 +27,26 @@ public enum EntitlementLifecycleState
     ActivationRequired,
     OfflineLicensed,
     ServerUnavailable,
-    EntitlementInvalid
+    EntitlementInvalid,
+    PaymentProcessing,
+    DTimeAuthorized,
+    TesterActivated,
+
+    // Other names the callers use for the members above.
+    NotInitialized = TrialNotInitialized,
+    Unlicensed = TrialNotInitialized,
+    Unknown = TrialNotInitialized,
+    Active = Licensed,
+    LicenseActive = Licensed,
+    Activated = Licensed,
+    Lifetime = Licensed,
+    GraceOffline = OfflineLicensed,
+    LifetimeOffline = OfflineLicensed,
+    VerificationRequired = ServerUnavailable,
+    IntegrityFailed = EntitlementInvalid,
+    RevokedOrBlocked = EntitlementInvalid,
+    Refunded = EntitlementInvalid,
+    Revoked = EntitlementInvalid
 }
 
 /// <summary>
@@ -63,7 +86,15 @@ public enum ActivationResultCode
     Rejected,
     NetworkUnavailable,
     InvalidResponse,
-    RateLimited
+    RateLimited,
+    Refreshed,
+
+    // Other names the callers use for the members above.
+    Accepted = Activated,
+    ActivationNotAvailable = NotAvailable,
+    ServiceUnavailable = NetworkUnavailable,
+    OfflineNoEntitlement = NetworkUnavailable,
+    ValidationFailed = InvalidResponse
 }
 
 public sealed record ActivationRequest(string LicenseKey);

@@ -5,7 +5,7 @@ namespace LandeNo.Security.Contracts;
 /// </summary>
 public interface IPublicCommercialStateStore
 {
-    Task<PublicCommercialState> LoadAsync(CancellationToken cancellationToken);
+    Task<PublicCommercialState?> LoadAsync(CancellationToken cancellationToken);
     /// <summary>
     /// Reports success as a bool instead of throwing, so callers must check the result to know the
     /// state was stored.

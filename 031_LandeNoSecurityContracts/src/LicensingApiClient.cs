@@ -39,4 +39,9 @@ public enum LicensingResultCode
     NotFound = 9,
     RateLimited = 10,
     ServerError = 11,
+
+    // Other names the callers use for the members above.
+    Accepted = Success,
+    Ok = Success,
+    ServiceUnavailable = NetworkUnavailable,
 }

@@ -37,9 +37,14 @@ public sealed record PublicChallengeResponse(
     DateTimeOffset ExpiresUtc);
 
 /// <summary>
-/// AmountFen is an integer count of fen, so 1999 is 19.99 in the currency's main unit.
+/// An integer minor-unit amount avoids floating-point rounding. AmountFen is the same amount under
+/// the PDF app's name: an integer count of fen, so 1999 is 19.99 in the currency's main unit. Market
+/// and PaymentProvider are set by the screenshot's markets only.
 /// </summary>
-public sealed record PublicPrice(int AmountFen, string Currency, string Display);
+public sealed record PublicPrice(int AmountMinor, string Currency, string Display, string? Market = null, string? PaymentProvider = null)
+{
+    public int AmountFen { get => AmountMinor; init => AmountMinor = value; }
+}
 public sealed record PublicPurchaseSession(
     int ProtocolVersion,
     string SessionId,

@@ -19,4 +19,15 @@ public enum PublicCommercialErrorCode
     DeviceProofRejected = 8,
     InvalidResponse = 9,
     ServerError = 10,
+    LicensingUnavailable = 11,
+
+    // Other names the callers use for the members above.
+    ProtocolError = InvalidResponse,
+    ChallengeRejected = DeviceProofRejected,
+    DeviceNotRegistered = DeviceProofRejected,
+    SessionInvalid = SessionExpired,
+    NotAuthorized = EntitlementNotIssued,
+    ServiceUnavailable = ServerError,
+    DeviceLimitReached = ActivationLimitReached,
+    NotConfigured = PaymentNotEnabled,
 }

@@ -5,7 +5,11 @@ public enum DeviceIdentitySource
     Tpm,
     Uefi,
     Registry,
-    Unknown
+    Unknown,
+    OsBoundPublicKeySubject,
+
+    // Other names the callers use for the members above.
+    None = Unknown
 }
 
 public interface IDeviceIdentityProvider

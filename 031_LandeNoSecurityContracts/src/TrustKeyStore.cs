@@ -18,4 +18,9 @@ public enum TrustRole
     License = 0,
     ProductCatalog = 1,
     UpdateManifest = 2,
+
+    // Other names the callers use for the member above; declared after it, so License stays the
+    // name that ToString gives and that signed bytes carry.
+    LicenseSigning = License,
+    Entitlement = License,
 }

@@ -12,4 +12,4 @@ public sealed record TrustedPublicKey(
     [property: JsonPropertyName("algorithm")] string Algorithm,
     [property: JsonPropertyName("subject_public_key_info")] byte[] SubjectPublicKeyInfo,
     [property: JsonPropertyName("not_before_utc")] DateTimeOffset NotBefore,
-    [property: JsonPropertyName("not_after_utc")] DateTimeOffset? NotAfter);
+    [property: JsonPropertyName("not_after_utc")] DateTimeOffset? NotAfter = null);

@@ -16,13 +16,17 @@ public sealed partial class ProductionEntitlementProvider : IEntitlementProvider
     private readonly ITrustKeyStore _keyStore;
     private readonly TimeProvider _clock;
     private readonly string _productId;
+    private readonly string _expectedIssuer;
+    private readonly string _requiredCapability;
 
     public ProductionEntitlementProvider(ILicensingApiClient api, IDeviceIdentityProvider identityProvider,
         IDeviceProofKeyProvider keyProvider, IEntitlementCache cache, ITrustKeyStore keyStore,
-        IEntitlementRollbackStore rollbackStore, string productId = "landeno.pdf-master", TimeProvider? clock = null)
+        IEntitlementRollbackStore rollbackStore, string applicationId = ProductionLicensingConstants.ProductId, TimeProvider? clock = null,
+        string expectedIssuer = ProductionLicensingConstants.ExpectedIssuer, string requiredCapability = ProductionLicensingConstants.CommercialPdfCapability)
     {
         _api = api; _identityProvider = identityProvider; _keyProvider = keyProvider; _cache = cache; _rollbackStore = rollbackStore; _keyStore = keyStore;
-        _productId = productId; _clock = clock ?? TimeProvider.System;
+        _productId = applicationId; _clock = clock ?? TimeProvider.System;
+        _expectedIssuer = expectedIssuer; _requiredCapability = requiredCapability;
     }
 
     public async Task<EntitlementSnapshot> GetCurrentAsync(CancellationToken cancellationToken)
@@ -203,8 +207,9 @@ public sealed partial class ProductionEntitlementProvider : IEntitlementProvider
     {
         LicensingResultCode.ServiceUnavailable => ActivationResultCode.OfflineNoEntitlement,
         LicensingResultCode.RateLimited => ActivationResultCode.RateLimited,
-        LicensingResultCode.ValidationFailed => ActivationResultCode.ValidationFailed,
-        _ => ActivationResultCode.Refreshed
+        LicensingResultCode.ServerError => ActivationResultCode.ValidationFailed,
+        // A response that carries no entitlement refreshed nothing, whatever its code.
+        _ => ActivationResultCode.Rejected
     };
 
     private static string Fingerprint(EntitlementEnvelope envelope)
@@ -223,32 +228,6 @@ public sealed partial class ProductionEntitlementProvider : IEntitlementProvider
     public void Dispose() { }
 
     private sealed record Evaluation(bool Valid, EntitlementSnapshot Snapshot);
-}
-
-public sealed class StaticTrustKeyStore(IReadOnlyList<TrustedPublicKey> keys) : ITrustKeyStore
-{
-    /// <summary>
-    /// Only keys whose role matches the request are returned; an unknown role yields an empty list.
-    /// </summary>
-    public IReadOnlyList<TrustedPublicKey> GetKeys(TrustRole role) => keys.Where(x => x.Role == role).ToArray();
-}
-
-/// <summary>
-/// Fail-closed provider used while licensing is not configured.
-/// </summary>
-public sealed class UnconfiguredProductionEntitlementProvider(TimeProvider? clock = null) : IEntitlementProvider, IActivationService
-{
-    private readonly TimeProvider _clock = clock ?? TimeProvider.System;
-    /// <summary>
-    /// Nothing is read from storage, so every snapshot is unlicensed with zero days and no
-    /// integrity flag.
-    /// </summary>
-    public Task<EntitlementSnapshot> GetCurrentAsync(CancellationToken cancellationToken) => Task.FromResult(Current("LICENSING_NOT_CONFIGURED"));
-    public Task<ActivationResult> StartTrialAsync(CancellationToken cancellationToken) => Task.FromResult(new ActivationResult(ActivationResultCode.OfflineNoEntitlement, Current("LICENSING_NOT_CONFIGURED"), "LICENSING_NOT_CONFIGURED"));
-    public Task<ActivationResult> ActivateAsync(ActivationRequest request, CancellationToken cancellationToken) => Task.FromResult(new ActivationResult(ActivationResultCode.OfflineNoEntitlement, Current("LICENSING_NOT_CONFIGURED"), "LICENSING_NOT_CONFIGURED"));
-    public Task<ActivationResult> RefreshAsync(CancellationToken cancellationToken) => Task.FromResult(new ActivationResult(ActivationResultCode.OfflineNoEntitlement, Current("LICENSING_NOT_CONFIGURED"), "LICENSING_NOT_CONFIGURED"));
-
-    private EntitlementSnapshot Current(string code) => new(EntitlementLifecycleState.Unlicensed, null, null, _clock.GetUtcNow(), 0, false, false, code);
 }
 
 /// <summary>

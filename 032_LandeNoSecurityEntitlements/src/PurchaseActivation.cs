@@ -13,12 +13,30 @@ public enum PurchaseActivationStepKind
     Pending,
     TerminalUnpaid,
     Licensed,
+
+    // Other names the callers use for the members above.
+    Notice = Pending,
+    Failed = TerminalUnpaid,
+    Activated = Licensed,
+    Result = Licensed,
 }
 
 public sealed record PurchaseActivationStep(
     PurchaseActivationStepKind Kind,
     string PaymentState,
-    EntitlementSnapshot? LicensedEntitlement);
+    EntitlementSnapshot? LicensedEntitlement)
+{
+    /// <summary>
+    /// What a purchase window shows while the step is not licensed: AWAITING_PAYMENT while the
+    /// order waits, else the payment state that ended it.
+    /// </summary>
+    public string NoticeCode => Kind switch
+    {
+        PurchaseActivationStepKind.Pending => "AWAITING_PAYMENT",
+        PurchaseActivationStepKind.TerminalUnpaid => "PAYMENT_" + PaymentState.ToUpperInvariant(),
+        _ => string.Empty,
+    };
+}
 
 /// <summary>
 /// One bounded purchase step. It opens no browser and contains no polling loop.

@@ -5,7 +5,8 @@ using System.Text.Json;
 using System.Security.Cryptography;
 using LandeNo.Screenshot.Commerce;
 using LandeNo.Security.Contracts;
-namespace LandeNo.Security.Entitlements;
+using LandeNo.Security.Entitlements;
+namespace LandeNo.Screenshot.Commerce.Release;
 /// <summary>
 /// Every operation that reads or writes the stored state holds one semaphore, so they run one at a
 /// time per instance. RestoreAsync and LoadStateAsync do not take it.

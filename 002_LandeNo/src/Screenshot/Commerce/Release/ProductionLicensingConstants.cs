@@ -1,4 +1,4 @@
-namespace LandeNo.Security.Contracts;
+namespace LandeNo.Screenshot.Commerce.Release;
 public static class ProductionLicensingConstants
 {
     public const int ProtocolVersion = 2;
