@@ -11,7 +11,6 @@ using LandeNo.Pdf.Application.Abstractions;
 using LandeNo.Pdf.Domain;
 using LandeNo.Pdf.EngineHost.Client;
 using LandeNo.Pdf.Engine.Abstractions;
-using LandeNo.Pdf.Module.Reader;
 using LandeNo.Pdf.Module.SafeSave;
 using LandeNo.Infrastructure.Recovery;
 using LandeNo.Infrastructure.Settings.Json;

@@ -5,7 +5,6 @@ using LandeNo.Pdf.Application.Abstractions;
 using LandeNo.Pdf.Domain;
 using LandeNo.Pdf.Engine.Abstractions;
 using LandeNo.Pdf.EngineHost.Client;
-using LandeNo.Pdf.Module.Reader;
 using LandeNo.Pdf.Module.SafeSave;
 using LandeNo.Pdf.UI.Wpf;
 using LandeNo.Infrastructure.Logging;
@@ -30,7 +29,7 @@ public sealed partial class App : Application
         }
         var result = await _pdfium.FindAsync(
             opened.EngineToken,
-            new(request.Text), CancellationToken.None);
+            new(request.Text, MatchCase: false, WholeWord: false), CancellationToken.None);
         // A worker restart invalidates the engine token, so the document is reopened once and the
         // find retried; if the reopen fails, the original error is reported below.
         if (!result.IsSuccess && ShouldReopen(result.Error.Code))
@@ -40,7 +39,7 @@ public sealed partial class App : Application
             {
                 result = await _pdfium.FindAsync(
                     reopened.Value.EngineToken,
-                    new(request.Text), CancellationToken.None);
+                    new(request.Text, MatchCase: false, WholeWord: false), CancellationToken.None);
             }
         }
 
@@ -205,22 +204,42 @@ public sealed partial class App : Application
     /// </summary>
     private async Task CloseDocumentAsync(DocumentId? id)
     {
+        // Closing the placeholder of an Office conversion still running cancels the conversion,
+        // whose own cleanup then removes the placeholder and its temporary files.
+        if (id is { } pendingId && _pendingOfficePreviews.TryGetValue(pendingId, out var pending))
+        {
+            pending.Closed = true;
+            pending.Cancellation.Cancel();
+            return;
+        }
         if (id is null || _window is null || !_workspace.TryGet(id.Value, out _))
         {
             return;
         }
         // 网格和阅读器可能在同一用户操作中相继触发关闭。
         // 将它们合并到同一个文档关闭状态机事务，避免重复处理。
-        var status = await _closeCoordinator.CloseAsync(
-            new AppDocumentCloseRuntime(this, id.Value),
-            CancellationToken.None);
+        if (!_closingDocuments.Add(id.Value))
+        {
+            return;
+        }
+        DocumentCloseStatus status;
+        try
+        {
+            status = await _closeCoordinator.CloseAsync(
+                new AppDocumentCloseRuntime(this, id.Value),
+                CancellationToken.None);
+        }
+        finally
+        {
+            _closingDocuments.Remove(id.Value);
+        }
         _window.SetStatus(status switch
         {
-            DocumentCloseStatus.RecoveryCleaned =>
+            DocumentCloseStatus.Closed =>
                 _workspace.Snapshot().Documents.Count == 0
                     ? T("可以打开 PDF 开始阅读。", "Open a PDF to begin reading.")
                     : T("文档已关闭。", "Document closed."),
-            DocumentCloseStatus.ClosedWithLifecycleWarning =>
+            DocumentCloseStatus.EngineCloseFailed =>
                 T("文档已关闭；后台 PDF 组件已安全回收。", "The document was closed and the background PDF component was safely reclaimed."),
             DocumentCloseStatus.Cancelled =>
                 T("已取消关闭。", "Close cancelled."),

@@ -14,7 +14,6 @@ using LandeNo.Pdf.Application.Abstractions;
 using LandeNo.Pdf.UI.Wpf;
 using LandeNo.Pdf.Engine.Abstractions;
 using LandeNo.Pdf.Domain;
-using LandeNo.Pdf.Module.Reader;
 using LandeNo.Pdf.Module.ImageToPdf;
 using LandeNo.Pdf.Module.SafeSave;
 using LandeNo.Pdf.EngineHost.Client;
@@ -187,7 +186,13 @@ public sealed partial class App : System.Windows.Application
                 (password, token) => _pdfium.OpenAsync(new PdfOpenRequest(source, password, ResourceBudget.PdfiumDefault, "recovery"), token),
                 CancellationToken.None).ConfigureAwait(true);
             if (!opened.IsSuccess || opened.Value.PageCount != state.Current.Sources.Values.First().PageCount) { continue; }
-            _workspace.Add(recoverable.Session);
+            // A file already open keeps its session; the duplicate's engine handle is released
+            // instead of being stored under a second id.
+            if (!ReferenceEquals(_workspace.Add(recoverable.Session), recoverable.Session))
+            {
+                await _pdfium.CloseAsync(opened.Value.Token, CancellationToken.None).ConfigureAwait(true);
+                continue;
+            }
             _recoverySessions[state.Id] = recoverable;
             _opened[state.Id] = new OpenedDocument(state, opened.Value.Token);
             // Navigation starts at page 0 for every restored document.

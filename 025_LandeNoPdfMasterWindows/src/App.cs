@@ -309,7 +309,7 @@ public sealed partial class App : Application
             // under the settled entitlement.
             await ReconcileCommercialStateAsync().ConfigureAwait(true);
             await RestoreRecoveryAsync().ConfigureAwait(true);
-            _ = _logger.Info("STARTUP_READY", Guid.NewGuid().ToString("N"), new Dictionary<string, object?>
+            _logger.Info("STARTUP_READY", Guid.NewGuid().ToString("N"), new Dictionary<string, object?>
             {
                 ["entitlementState"] = _entitlement.State.ToString(),
                 ["officeSupported"] = _wordConversionAvailable || _excelConversionAvailable,
@@ -405,7 +405,7 @@ public sealed partial class App : Application
                 new WindowsDpapiProtector(),
                 "Software\\landeNo\\PDF Master\\Security",
                 "EntitlementFloorV1"),
-            applicationId: "landeno.pdf-master");
+            productId: "landeno.pdf-master");
         // Payment and licensing use separate HttpClients with their own base addresses and a
         // 15-second timeout each, so a stalled server cannot hold startup indefinitely.
         var commercialClient = new PublicCommercialClient(

@@ -18,7 +18,6 @@ using LandeNo.Pdf.Engine.Abstractions;
 using LandeNo.Pdf.Module.ImageToPdf;
 using LandeNo.Pdf.Module.Organize;
 using LandeNo.Pdf.Module.SafeSave;
-using LandeNo.Pdf.Module.Reader;
 using LandeNo.Pdf.UI.Wpf;
 using LandeNo.Infrastructure.Logging;
 using LandeNo.Infrastructure.Recovery;
@@ -90,11 +89,11 @@ public sealed partial class App : System.Windows.Application
             // recovery through the same path as any other server response. The resulting code
             // depends on how the provider judges the snapshot, not on this wrapper.
             var response = new LicensingResponse(
-                lifecycleSchemaVersion: 2,
-                resultCode: LicensingResultCode.Ok,
-                snapshot: restored.Entitlement,
-                serverUtc: restored.ServerUtc,
-                message: "RECOVERY_SUCCESS");
+                2,
+                LicensingResultCode.Success,
+                restored.Entitlement,
+                restored.ServerUtc,
+                "RECOVERY_SUCCESS");
             result = await _productionEntitlementProvider.AcceptResponseAsync(
                 response,
                 CancellationToken.None);
@@ -117,7 +116,7 @@ public sealed partial class App : System.Windows.Application
         }
         // This runs on both success and failure, so the shell always reflects what the provider
         // now holds.
-        ApplyEntitlementSnapshot(result.Entitlement);
+        ApplyEntitlementSnapshot(result.Entitlement ?? _entitlement);
         _window.SetStatus(result.Code switch
         {
             ActivationResultCode.Activated => T(
@@ -364,7 +363,7 @@ public sealed partial class App : System.Windows.Application
                 new ImageToPdfRequest(
                     orderedPaths,
                     save.FileName,
-                    Overwrite: true),
+                    OverwriteExisting: true),
                 _imageConversionCancellation.Token);
             if (!result.IsSuccess)
             {
@@ -697,7 +696,7 @@ public sealed partial class App : System.Windows.Application
                         family,
                         sourcePath,
                         artifact.PreviewPdfPath,
-                        IncludeAnnotations: true,
+                        OverwriteExisting: false,
                         Password: null,
                         Timeout: TimeSpan.FromMinutes(5)),
                     operation.Cancellation.Token);
@@ -725,7 +724,7 @@ public sealed partial class App : System.Windows.Application
                             family,
                             sourcePath,
                             artifact.PreviewPdfPath,
-                            IncludeAnnotations: true,
+                            OverwriteExisting: false,
                             Password: password,
                             Timeout: TimeSpan.FromMinutes(5)),
                         operation.Cancellation.Token);
@@ -803,7 +802,7 @@ public sealed partial class App : System.Windows.Application
         if (request.ActiveDocumentId is { } activeId &&
             _officePreviewDocuments.ContainsKey(activeId))
         {
-            _ = SaveAsAsync(activeId, pdfOnly: true);
+            _ = SaveAsAsync(activeId, completingOfficeConversion: true);
             return;
         }
         if (request.ActiveDocumentId is not null)
