@@ -122,6 +122,21 @@ public sealed class PdfiumEngineClient : IPdfReadEngine, IAsyncDisposable
             return Unit.Value;
         });
 
+    /// <summary>
+    /// Asks a running worker to exit; the worker acknowledges before it ends. No worker is started
+    /// just to be shut down.
+    /// </summary>
+    public async Task<Outcome<Unit, EngineError>> ShutdownAsync() =>
+        await Call<Unit>(async () =>
+        {
+            if (_worker.IsRunning)
+            {
+                await _worker.SendAsync<EmptyPayload, EmptyPayload>("shutdown", new EmptyPayload(), TimeSpan.FromSeconds(5), CancellationToken.None);
+            }
+
+            return Unit.Value;
+        });
+
     private static BookmarkNode ConvertBookmark(BookmarkItemPayload item) =>
         new(item.Title, item.PageIndex, item.Children.Select(ConvertBookmark).ToArray());
 
@@ -150,16 +165,19 @@ public sealed class PdfiumEngineClient : IPdfReadEngine, IAsyncDisposable
     /// </summary>
     private static EngineErrorCode Map(WorkerErrorCode code) => code switch
     {
-        WorkerErrorCode.WrongPassword => EngineErrorCode.WrongPassword,
-        WorkerErrorCode.UnsupportedEncryption => EngineErrorCode.UnsupportedEncryption,
-        WorkerErrorCode.CorruptDocument => EngineErrorCode.CorruptDocument,
-        WorkerErrorCode.TruncatedDocument => EngineErrorCode.TruncatedDocument,
-        WorkerErrorCode.DocumentTooLarge => EngineErrorCode.BudgetExceeded,
-        WorkerErrorCode.OperationInterrupted => EngineErrorCode.OperationInterrupted,
-        WorkerErrorCode.PageOutOfRange => EngineErrorCode.PageOutOfRange,
+        WorkerErrorCode.InvalidRequest => EngineErrorCode.InvalidRequest,
+        WorkerErrorCode.ProtocolMismatch => EngineErrorCode.ProtocolMismatch,
+        WorkerErrorCode.UnsupportedOperation => EngineErrorCode.UnsupportedFeature,
+        WorkerErrorCode.FileNotFound => EngineErrorCode.FileNotFound,
+        WorkerErrorCode.PasswordRequired => EngineErrorCode.PasswordRequired,
+        WorkerErrorCode.PasswordIncorrect => EngineErrorCode.PasswordIncorrect,
+        WorkerErrorCode.CorruptPdf => EngineErrorCode.CorruptPdf,
+        WorkerErrorCode.ResourceBudgetExceeded => EngineErrorCode.MemoryLimitExceeded,
+        WorkerErrorCode.Cancelled => EngineErrorCode.Cancelled,
         WorkerErrorCode.Timeout => EngineErrorCode.Timeout,
-        WorkerErrorCode.EngineLimitExceeded => EngineErrorCode.DocumentLimitExceeded,
-        WorkerErrorCode.UnsafeOutputPath => EngineErrorCode.UnsafeOutputPath,
+        WorkerErrorCode.BufferBoundsInvalid => EngineErrorCode.MalformedResponse,
+        WorkerErrorCode.OutputValidationFailed => EngineErrorCode.OutputValidationFailed,
+        WorkerErrorCode.WorkerCrashed => EngineErrorCode.WorkerCrashed,
         _ => EngineErrorCode.EngineUnavailable,
     };
 

@@ -80,16 +80,19 @@ public sealed class QpdfEngineClient : IPdfStructureEngine, IAsyncDisposable
     /// </summary>
     private static EngineErrorCode Map(WorkerErrorCode code) => code switch
     {
-        WorkerErrorCode.WrongPassword => EngineErrorCode.WrongPassword,
-        WorkerErrorCode.UnsupportedEncryption => EngineErrorCode.UnsupportedEncryption,
-        WorkerErrorCode.CorruptDocument => EngineErrorCode.CorruptDocument,
-        WorkerErrorCode.TruncatedDocument => EngineErrorCode.TruncatedDocument,
-        WorkerErrorCode.DocumentTooLarge => EngineErrorCode.BudgetExceeded,
-        WorkerErrorCode.OperationInterrupted => EngineErrorCode.OperationInterrupted,
-        WorkerErrorCode.PageOutOfRange => EngineErrorCode.PageOutOfRange,
+        WorkerErrorCode.InvalidRequest => EngineErrorCode.InvalidRequest,
+        WorkerErrorCode.ProtocolMismatch => EngineErrorCode.ProtocolMismatch,
+        WorkerErrorCode.UnsupportedOperation => EngineErrorCode.UnsupportedFeature,
+        WorkerErrorCode.FileNotFound => EngineErrorCode.FileNotFound,
+        WorkerErrorCode.PasswordRequired => EngineErrorCode.PasswordRequired,
+        WorkerErrorCode.PasswordIncorrect => EngineErrorCode.PasswordIncorrect,
+        WorkerErrorCode.CorruptPdf => EngineErrorCode.CorruptPdf,
+        WorkerErrorCode.ResourceBudgetExceeded => EngineErrorCode.MemoryLimitExceeded,
+        WorkerErrorCode.Cancelled => EngineErrorCode.Cancelled,
         WorkerErrorCode.Timeout => EngineErrorCode.Timeout,
-        WorkerErrorCode.EngineLimitExceeded => EngineErrorCode.DocumentLimitExceeded,
-        WorkerErrorCode.UnsafeOutputPath => EngineErrorCode.UnsafeOutputPath,
+        WorkerErrorCode.BufferBoundsInvalid => EngineErrorCode.MalformedResponse,
+        WorkerErrorCode.OutputValidationFailed => EngineErrorCode.OutputValidationFailed,
+        WorkerErrorCode.WorkerCrashed => EngineErrorCode.WorkerCrashed,
         _ => EngineErrorCode.EngineUnavailable,
     };
 
