@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 
 namespace LandeNo.Player.Controller;
 
@@ -15,4 +17,17 @@ public static class FolderImport
         }
         return c;
     };
+
+    /// <summary>
+    /// The WAV files under folder and its subfolders, in PathOrder; folders that cannot be read are
+    /// skipped.
+    /// </summary>
+    public static string[] Files(string folder)
+    {
+        var files = Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })
+            .Where(path => string.Equals(Path.GetExtension(path), ".wav", StringComparison.OrdinalIgnoreCase))
+            .ToArray();
+        Array.Sort(files, PathOrder);
+        return files;
+    }
 }

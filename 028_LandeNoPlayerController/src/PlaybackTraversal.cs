@@ -9,6 +9,7 @@ public sealed class PlaybackTraversal{
  List<Guid> bag=new(),history=new();
  int cursor=-1;
  public PlaybackMode Mode{get;private set;}
+ public PlaybackTraversal(PlaybackMode mode=PlaybackMode.Sequential)=>Mode=mode;
  public void SetMode(PlaybackMode value,PlayQueue queue){
   if(!Enum.IsDefined(value))throw new ArgumentOutOfRangeException(nameof(value));
   if(Mode==value)return;
