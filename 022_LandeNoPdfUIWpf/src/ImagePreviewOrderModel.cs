@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Threading;
 using QRCoder;
 using System.Windows.Controls;
-using LandeNo.Pdf.Application.Services;
 using LandeNo.Pdf.Application.Abstractions;
 using LandeNo.Pdf.Domain;
 
