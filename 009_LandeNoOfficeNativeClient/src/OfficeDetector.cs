@@ -7,7 +7,7 @@ public sealed class OfficeDetector
 {
     /// <summary>
     /// Only these exact builds count as Supported, and only when the platform is x64; any other
-    /// 16.0.* x64 build is reported as Unverified.
+    /// 16.0.* x64 build is reported as Conditional.
     /// </summary>
     private static readonly HashSet<string> ValidatedX64Versions = new()
     {
@@ -38,7 +38,7 @@ public sealed class OfficeDetector
                 snapshot.Architecture,
                 false,
                 false,
-                OfficeSupportStatus.NotInstalled,
+                OfficeSupportStatus.NotDetected,
                 "未检测到可用的 Microsoft Office。",
                 "UnknownNotReliablyQueried");
         }
@@ -53,7 +53,7 @@ public sealed class OfficeDetector
         var status = ValidatedX64Versions.Contains(snapshot.Version) && x64
             ? OfficeSupportStatus.Supported
             : snapshot.Version.StartsWith("16.0.", StringComparison.Ordinal) && x64
-                ? OfficeSupportStatus.Unverified
+                ? OfficeSupportStatus.Conditional
                 : OfficeSupportStatus.Unsupported;
 
         var message = status == OfficeSupportStatus.Supported

@@ -46,6 +46,9 @@ public sealed record WorkerEvent(
     bool Success,
     string? ErrorCode,
     string? SafeMessage,
-    int? OwnedOfficeProcessId,
-    long? OwnedOfficeProcessStartTimeUtcTicks,
-    long? OutputBytes);
+    int? OwnedOfficeProcessId = null,
+    long? OwnedOfficeProcessStartTimeUtcTicks = null,
+    long? OutputBytes = null)
+{
+    public const int CurrentProtocolVersion = OfficeProtocol.Version;
+}
