@@ -122,7 +122,9 @@ public sealed class MainWindow : Window
         WireDrop(this);
         player.Changed += () => Dispatcher.BeginInvoke(Refresh);
         poll.Tick += async (_, _) => await player.Poll();
-        Loaded += async (_, _) => await Start();
+        RoutedEventHandler? loaded = null;
+        loaded = async (_, _) => { Loaded -= loaded; await Start(); };
+        Loaded += loaded;
         Closing += OnClosing;
         ApplyTexts();
     }
