@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using LandeNo.Foundation;
@@ -192,7 +193,7 @@ internal sealed class MainWindow : Window
             if (commerce.IsProduction) new NativePurchaseWindow(this, commerce, order, English, step).ShowDialog();
             status.Text = commerce.LastMessage;
         }
-        catch (Exception exception) when (exception is HttpRequestException or InvalidDataException or InvalidOperationException or IOException or TaskCanceledException)
+        catch (Exception exception) when (exception is HttpRequestException or LandeNo.Security.Contracts.PublicCommercialException or InvalidDataException or InvalidOperationException or IOException or TaskCanceledException)
         {
             status.Text = exception.Message;
         }
@@ -202,7 +203,7 @@ internal sealed class MainWindow : Window
     {
         if (commerce is null) { status.Text = L("此版本未配置购买服务。", "Purchase is not configured in this build."); return; }
         try { await commerce.RecoverAsync(CancellationToken.None); status.Text = commerce.LastMessage; }
-        catch (Exception exception) when (exception is HttpRequestException or InvalidDataException or InvalidOperationException or IOException or TaskCanceledException)
+        catch (Exception exception) when (exception is HttpRequestException or LandeNo.Security.Contracts.PublicCommercialException or InvalidDataException or InvalidOperationException or IOException or TaskCanceledException)
         {
             status.Text = exception.Message;
         }

@@ -1,4 +1,3 @@
-using LandeNo.Screenshot.Licensing;
 using LandeNo.Security.Contracts;
 using LandeNo.Security.Entitlements;
 using QRCoder;

@@ -1,8 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using LandeNo.Platform.Windows;
-using LandeNo.Security.App;
-using LandeNo.Screenshot.Services;
 using LandeNo.Security.Contracts;
 using LandeNo.Security.Entitlements;
 using System.Threading;

@@ -9,6 +9,13 @@ public interface ICommerceSession : IDisposable
     /// Refreshes state; Licensed holds only the last result.
     /// </summary>
     bool HasPaidAccess();
+    Task<LandeNo.Security.Contracts.PublicOrder> BeginAsync(CancellationToken token);
+    Task<LandeNo.Security.Entitlements.PurchaseActivationStep> CheckPaymentAsync(CancellationToken token);
+    Task<LandeNo.Security.Contracts.ActivationResult> RecoverAsync(CancellationToken token);
+    /// <summary>
+    /// One payment check of the order BeginAsync saved; the purchase window polls with it.
+    /// </summary>
+    Task<LandeNo.Security.Entitlements.PurchaseActivationStep> PollOrderAsync(string orderId) => CheckPaymentAsync(CancellationToken.None);
 }
 
 public interface IMarketCommerceSession

@@ -56,19 +56,33 @@ public sealed class ReleaseCommerceSession : ICommerceSession, IDisposable, IMar
         // Purchase calls share one permit, so only one order, payment check or recovery runs at a
         // time.
         await operations.WaitAsync(token).ConfigureAwait(false);
-        try { return Convert<Security.Contracts.PublicOrder>(await session.Purchases.CreateOrderAsync(token).ConfigureAwait(false)); }
+        try { return Convert<Security.Contracts.PublicOrder>(await session.Purchase.CreateOrderAsync(token).ConfigureAwait(false)); }
         finally { operations.Release(); }
     }
     public async Task<Security.Entitlements.PurchaseActivationStep> CheckPaymentAsync(CancellationToken token)
     {
         await operations.WaitAsync(token).ConfigureAwait(false);
-        try { return Convert<Security.Entitlements.PurchaseActivationStep>(await session.Purchases.CheckPaymentAsync(token).ConfigureAwait(false)); }
+        try
+        {
+            // One status check of the saved order; a paid order's signed entitlement is accepted
+            // before Licensed is refreshed.
+            var current = await session.Purchase.LoadStateAsync(token).ConfigureAwait(false);
+            if (current?.Order is null) throw new InvalidDataException("PENDING_ORDER_NOT_FOUND");
+            var step = await new Security.Entitlements.PublicPurchaseActivation(session.Purchase, session.Entitlements.AcceptResponseAsync).CheckOnceAsync(current.Order, token).ConfigureAwait(false);
+            await RefreshLocalAsync(token).ConfigureAwait(false);
+            return step;
+        }
         finally { operations.Release(); }
     }
     public async Task<Security.Contracts.ActivationResult> RecoverAsync(CancellationToken token)
     {
         await operations.WaitAsync(token).ConfigureAwait(false);
-        try { return Convert<Security.Contracts.ActivationResult>(await session.Lifecycle.RecoverAsync(token).ConfigureAwait(false)); }
+        try
+        {
+            var result = await session.Entitlements.AcceptResponseAsync(await session.Purchase.RefreshEntitlementAsync(token).ConfigureAwait(false), token).ConfigureAwait(false);
+            await RefreshLocalAsync(token).ConfigureAwait(false);
+            return result;
+        }
         finally { operations.Release(); }
     }
     public void Dispose() { session.Dispose(); operations.Dispose(); }
