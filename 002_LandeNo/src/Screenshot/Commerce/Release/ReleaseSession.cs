@@ -42,7 +42,8 @@ public sealed class ReleaseSession : IDisposable
         var entitlements = new ProductionEntitlementProvider(
             new DisabledDirectLicensingApiClient(),
             identity, keys, new ProtectedFileEntitlementCache(Path.Combine(root, "entitlement.bin"), protector), trust,
-            new WindowsEntitlementRollbackStore(protector, "Software\\LandeNo\\Screenshot\\Commercial", "EntitlementFloorV1"), "landeno.screenshot");
+            new WindowsEntitlementRollbackStore(protector, "Software\\LandeNo\\Screenshot\\Commercial", "EntitlementFloorV1"), "landeno.screenshot", null,
+            ProductionLicensingConstants.ExpectedIssuer, ProductionLicensingConstants.CommercialPdfCapability);
         // Each market has its own state file, so switching market never reads the other market's
         // purchase state.
         var mainland = market == PurchaseMarket.MainlandChina;
