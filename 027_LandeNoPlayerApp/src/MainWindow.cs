@@ -273,7 +273,7 @@ public sealed class MainWindow : Window
     /// <summary>Space plays or pauses, Left and Right seek five seconds, M mutes.</summary>
     public void CompactKey(object sender, KeyEventArgs e)
     {
-        if (e.OriginalSource is Slider or TextBox) return;
+        if (e.OriginalSource is Slider or TextBox or ListBoxItem) return;
         Task? command = e.Key switch
         {
             Key.Space => DailyAction("Play"),

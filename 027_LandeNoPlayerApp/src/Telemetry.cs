@@ -54,10 +54,10 @@ public sealed class ProductTelemetry : IAsyncDisposable
 
     public void MarkUnhandledCrash() => Record(ProductEvent.crash);
 
-    public void Record(ProductEvent productEvent, string code = "")
+    private void Record(ProductEvent productEvent)
     {
         var entry = new AnalyticsEvent(1, configuration.Policy, ReleaseIdentity.ProductId, ReleaseIdentity.PublicVersion, InstallationId,
-            Guid.NewGuid().ToString("N"), DateTime.UtcNow.ToString("yyyy-MM-dd"), productEvent.ToString(), code, "windows",
+            Guid.NewGuid().ToString("N"), DateTime.UtcNow.ToString("yyyy-MM-dd"), productEvent.ToString(), "", "windows",
             Environment.OSVersion.Version.Major.ToString(), configuration.Country);
         lock (gate) File.AppendAllText(events, JsonSerializer.Serialize(entry) + Environment.NewLine);
     }
