@@ -444,6 +444,121 @@ public sealed partial class App : System.Windows.Application
     }
 
     /// <summary>
+    /// The user picks printer, copies and pages in the Windows print dialog; each page of the
+    /// working document is then rendered by PDFium at the size the print layout asks for, turned by
+    /// its added rotation, and spooled. The document's pages and engine handle are captured first,
+    /// so an edit made while printing does not change the job.
+    /// </summary>
+    private async Task PrintPdfAsync(DocumentId? id)
+    {
+        if (_window is null || _pdfium is null || id is not { } documentId ||
+            !_workspace.TryGet(documentId, out var session) ||
+            !_opened.TryGetValue(documentId, out var opened) || _printOperations.ContainsKey(documentId))
+        {
+            return;
+        }
+        var document = session.Snapshot();
+        var pages = document.Current.Pages;
+        var currentIndex = _navigation.TryGetValue(documentId, out var navigator) ? navigator.CurrentPageIndex : 0;
+        var dialog = new System.Windows.Controls.PrintDialog
+        {
+            UserPageRangeEnabled = true,
+            CurrentPageEnabled = true,
+            MinPage = 1,
+            MaxPage = (uint)pages.Length,
+            PageRange = new System.Windows.Controls.PageRange(1, pages.Length),
+        };
+        if (dialog.ShowDialog() != true)
+        {
+            return;
+        }
+        WindowsPdfPrintResult result;
+        try
+        {
+            var selection = dialog.PageRangeSelection switch
+            {
+                System.Windows.Controls.PageRangeSelection.UserPages => PdfPrintPageSelection.Range(pages.Length, dialog.PageRange.PageFrom, dialog.PageRange.PageTo),
+                System.Windows.Controls.PageRangeSelection.CurrentPage => PdfPrintPageSelection.Current(pages.Length, currentIndex),
+                _ => PdfPrintPageSelection.All(pages.Length),
+            };
+            var prepared = _printService.Prepare(
+                pages.Length,
+                selection,
+                dialog.PrintQueue?.FullName,
+                (short)Math.Clamp(dialog.PrintTicket?.CopyCount ?? 1, 1, short.MaxValue),
+                documentName: document.Current.Sources.Values.First().Source.DisplayName);
+            if (!prepared.IsSuccess)
+            {
+                ShowPrintFailure(prepared.Error);
+                return;
+            }
+            using var plan = prepared.Value;
+            var cancellation = new CancellationTokenSource();
+            var pdfium = _pdfium;
+            var token = opened.EngineToken;
+            async Task<PdfPrintPageDescriptor?> DescribeAsync(int index, CancellationToken cancellationToken)
+            {
+                var info = await pdfium.GetPageInfoAsync(token, pages[index].Origin.SourcePageIndex, cancellationToken).ConfigureAwait(false);
+                if (!info.IsSuccess)
+                {
+                    return null;
+                }
+                var size = PageRotationGeometry.Apply(new PdfPageSize(info.Value.WidthPoints, info.Value.HeightPoints), pages[index].Transform.ClockwiseQuarterTurns);
+                return new PdfPrintPageDescriptor(size.WidthPoints, size.HeightPoints);
+            }
+            async Task<PdfPrintRaster?> RenderAsync(int index, int width, int height, CancellationToken cancellationToken)
+            {
+                // The engine renders the unrotated page, so an odd quarter turn swaps the sides.
+                var turns = pages[index].Transform.ClockwiseQuarterTurns;
+                var (renderWidth, renderHeight) = turns % 2 != 0 ? (height, width) : (width, height);
+                var rendered = await pdfium.RenderPageAsync(new RenderPageRequest(
+                    token, pages[index].Origin.SourcePageIndex, renderWidth, renderHeight,
+                    new SharedBitmapDescriptor("client-print", checked((long)renderWidth * renderHeight * 4), renderWidth, renderHeight, renderWidth * 4, "BGRA32")),
+                    cancellationToken).ConfigureAwait(false);
+                if (!rendered.IsSuccess)
+                {
+                    return null;
+                }
+                var bitmap = MainShellWindow.RotateBitmap(
+                    MainShellWindow.ToBitmap(rendered.Value.Width, rendered.Value.Height, rendered.Value.Stride, rendered.Value.Pixels),
+                    turns);
+                var stride = bitmap.PixelWidth * 4;
+                var pixels = new byte[stride * bitmap.PixelHeight];
+                bitmap.CopyPixels(pixels, stride, 0);
+                return new PdfPrintRaster(bitmap.PixelWidth, bitmap.PixelHeight, stride, pixels);
+            }
+            var task = _printService.PrintAsync(plan, DescribeAsync, RenderAsync, cancellation.Token);
+            _printOperations[documentId] = new PrintOperation(cancellation, task);
+            _window.SetStatus(T($"正在打印到 {plan.PrinterName}…", $"Printing to {plan.PrinterName}…"));
+            try
+            {
+                result = await task.ConfigureAwait(true);
+            }
+            finally
+            {
+                _printOperations.Remove(documentId);
+                cancellation.Dispose();
+            }
+        }
+        catch (ArgumentOutOfRangeException)
+        {
+            result = new WindowsPdfPrintResult(WindowsPdfPrintStatus.InvalidPages);
+        }
+        if (result.Status == WindowsPdfPrintStatus.Printed)
+        {
+            _window.SetStatus(T("已发送到打印机。", "Sent to the printer."));
+        }
+        else if (result.Status == WindowsPdfPrintStatus.Cancelled)
+        {
+            _window.SetStatus(T("已取消打印。", "Printing cancelled."));
+        }
+        else
+        {
+            ShowPrintFailure(result);
+        }
+    }
+
+    /// <summary>
     /// Asks the licensing authority for a fresh signed entitlement and hands it to the provider,
     /// which verifies it before anything changes. Any failure leaves the local state as it is.
     /// </summary>

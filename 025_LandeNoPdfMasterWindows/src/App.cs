@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
@@ -181,7 +182,7 @@ public sealed partial class App : Application
         _window.SaveRequested += (_, request) => _ = ExecuteTrackedSaveCommandAsync(
             request.DocumentId, () => SaveAsync(request.DocumentId));
         _window.SaveAsRequested += (_, request) => _ = ExecuteTrackedSaveCommandAsync(
-            request.DocumentId, () => SaveAsAsync(request.DocumentId, createCopy: false));
+            request.DocumentId, () => SaveAsAsync(request.DocumentId, completingOfficeConversion: false));
         _window.PrintRequested += (_, request) => _ = ExecuteCommercialAsync(() => PrintPdfAsync(request.DocumentId));
         _window.DeletePagesRequested += (_, request) => _ = ExecuteCommercialAsync(() => DeletePagesAsync(request));
         _window.ExtractPagesRequested += (_, request) => _ = ExecuteCommercialAsync(() => ExtractPagesAsync(request));
@@ -405,7 +406,7 @@ public sealed partial class App : Application
                 new WindowsDpapiProtector(),
                 "Software\\landeNo\\PDF Master\\Security",
                 "EntitlementFloorV1"),
-            productId: "landeno.pdf-master");
+            applicationId: "landeno.pdf-master");
         // Payment and licensing use separate HttpClients with their own base addresses and a
         // 15-second timeout each, so a stalled server cannot hold startup indefinitely.
         var commercialClient = new PublicCommercialClient(
