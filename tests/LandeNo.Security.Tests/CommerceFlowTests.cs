@@ -1,6 +1,8 @@
 using LandeNo.Commerce.StubServer;
+using LandeNo.Screenshot.Commerce;
 using LandeNo.Security.Contracts;
 using LandeNo.Security.Entitlements;
+using ScreenshotCommercialClient = LandeNo.Screenshot.Commerce.Release.PublicCommercialClient;
 
 namespace LandeNo.Security.Tests;
 
@@ -54,6 +56,22 @@ public sealed class CommerceFlowTests(StubServerFixture fixture) : IClassFixture
         Assert.Null(await client.LoadStateAsync(CancellationToken.None));
         var missing = await Assert.ThrowsAsync<PublicCommercialException>(() => client.GetOrderStatusAsync(CancellationToken.None));
         Assert.Equal("PENDING_ORDER_NOT_FOUND", missing.Diagnostic);
+    }
+
+    [Theory]
+    [InlineData(PurchaseMarket.Cn, 990, "wechat-pay")]
+    [InlineData(PurchaseMarket.Overseas, 199, "paypal")]
+    public async Task Screenshot_purchase_gets_its_market_price_and_an_unpaid_order(PurchaseMarket market, int amount, string provider)
+    {
+        var currency = market == PurchaseMarket.Cn ? "CNY" : "USD";
+        using var client = new ScreenshotCommercialClient(Client(), Client(), new KeySubject(_keys), _keys,
+            new ProtectedPublicCommercialStateStore(Path.Combine(_root, "purchase.bin"), _protector), market, amount, currency, provider);
+        var order = await client.CreateOrderAsync(CancellationToken.None);
+        Assert.Equal((amount, provider), (order.Price.AmountMinor, order.Price.PaymentProvider));
+        Assert.Equal("Unpaid", (await client.GetOrderStatusAsync(CancellationToken.None)).PaymentState);
+        var claim = await Assert.ThrowsAsync<PublicCommercialException>(() => client.ClaimAsync(CancellationToken.None));
+        Assert.Equal(PublicCommercialErrorCode.EntitlementNotIssued, claim.Code);
+        Assert.Equal(LicensingResultCode.TrialExpired, (await client.ResolveTrialAsync(CancellationToken.None)).Code);
     }
 
     [Fact]
