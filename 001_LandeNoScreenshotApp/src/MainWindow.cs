@@ -79,7 +79,7 @@ internal sealed class MainWindow : Window
         try
         {
             // The window leaves the screen before the desktop is captured.
-            Hide(); await Task.Delay(200); NativeCapture.DwmFlush();
+            Hide(); await Settle();
             var bitmap = kind switch { 0 => await Select(false), 1 => await Select(true), 2 => await Scrolling(), 3 => await MultiRegion(), _ => NativeCapture.Capture(NativeCapture.DesktopBounds()) };
             if (bitmap is not null) new EditorWindow(bitmap, ImageEditingAllowed, preferences).Show();
         }
@@ -89,6 +89,11 @@ internal sealed class MainWindow : Window
         }
         finally { Show(); busy = false; }
     }
+
+    /// <summary>
+    /// Lets windows just hidden or closed leave the composed screen before it is captured.
+    /// </summary>
+    private static async Task Settle() { await Task.Delay(200); NativeCapture.DwmFlush(); }
 
     private Task<BitmapSource?> Select(bool windowMode)
     {
@@ -104,6 +109,7 @@ internal sealed class MainWindow : Window
     private async Task<BitmapSource?> Scrolling()
     {
         if (await new SelectionSession(NativeCapture.DesktopBounds()).RunRegion() is not { } region) return null;
+        await Settle();
         using var stitcher = new ScrollStitcher(NativeCapture.Capture(region));
         var done = new TaskCompletionSource();
         var progress = VisualChrome.Text(L("请滚动所选区域的内容。", "Scroll the selected content."));
@@ -138,6 +144,7 @@ internal sealed class MainWindow : Window
             var desktop = NativeCapture.DesktopBounds();
             var part = await new SelectionSession(NativeCapture.Capture(desktop), desktop, false, []).Run();
             if (part is null) break;
+            await Settle();
             try { composition.Set(part); }
             catch (InvalidOperationException exception) { MessageBox.Show(exception.Message, Title); break; }
         }
