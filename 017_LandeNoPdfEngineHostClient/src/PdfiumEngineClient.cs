@@ -161,9 +161,10 @@ public sealed class PdfiumEngineClient : IPdfReadEngine, IAsyncDisposable
     }
 
     /// <summary>
-    /// Worker codes not listed here, including any added later, map to EngineUnavailable.
+    /// Worker codes not listed here, including any added later, map to EngineUnavailable. Both
+    /// engine clients map through here.
     /// </summary>
-    private static EngineErrorCode Map(WorkerErrorCode code) => code switch
+    internal static EngineErrorCode Map(WorkerErrorCode code) => code switch
     {
         WorkerErrorCode.InvalidRequest => EngineErrorCode.InvalidRequest,
         WorkerErrorCode.ProtocolMismatch => EngineErrorCode.ProtocolMismatch,

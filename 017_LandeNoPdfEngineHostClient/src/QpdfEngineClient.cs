@@ -67,34 +67,13 @@ public sealed class QpdfEngineClient : IPdfStructureEngine, IAsyncDisposable
         }
         catch (WorkerTransportException ex)
         {
-            return Outcome<T, EngineError>.Failure(new EngineError(Map(ex.Code), Guid.NewGuid().ToString("N"), ex.Message));
+            return Outcome<T, EngineError>.Failure(new EngineError(PdfiumEngineClient.Map(ex.Code), Guid.NewGuid().ToString("N"), ex.Message));
         }
         catch (Exception ex)
         {
             return Outcome<T, EngineError>.Failure(new EngineError(EngineErrorCode.InternalFailure, Guid.NewGuid().ToString("N"), ex.GetType().Name));
         }
     }
-
-    /// <summary>
-    /// Any worker code not matched below becomes EngineUnavailable.
-    /// </summary>
-    private static EngineErrorCode Map(WorkerErrorCode code) => code switch
-    {
-        WorkerErrorCode.InvalidRequest => EngineErrorCode.InvalidRequest,
-        WorkerErrorCode.ProtocolMismatch => EngineErrorCode.ProtocolMismatch,
-        WorkerErrorCode.UnsupportedOperation => EngineErrorCode.UnsupportedFeature,
-        WorkerErrorCode.FileNotFound => EngineErrorCode.FileNotFound,
-        WorkerErrorCode.PasswordRequired => EngineErrorCode.PasswordRequired,
-        WorkerErrorCode.PasswordIncorrect => EngineErrorCode.PasswordIncorrect,
-        WorkerErrorCode.CorruptPdf => EngineErrorCode.CorruptPdf,
-        WorkerErrorCode.ResourceBudgetExceeded => EngineErrorCode.MemoryLimitExceeded,
-        WorkerErrorCode.Cancelled => EngineErrorCode.Cancelled,
-        WorkerErrorCode.Timeout => EngineErrorCode.Timeout,
-        WorkerErrorCode.BufferBoundsInvalid => EngineErrorCode.MalformedResponse,
-        WorkerErrorCode.OutputValidationFailed => EngineErrorCode.OutputValidationFailed,
-        WorkerErrorCode.WorkerCrashed => EngineErrorCode.WorkerCrashed,
-        _ => EngineErrorCode.EngineUnavailable,
-    };
 
     public ValueTask DisposeAsync() => _worker.DisposeAsync();
 }
