@@ -145,15 +145,19 @@ public sealed class PdfiumWorkerTests(TestPdfs pdfs) : IClassFixture<TestPdfs>, 
     [Fact]
     public async Task Deadline_AbortsTheWorker_AndTheNextCallStartsANewOne()
     {
-        var document = await OpenAsync(pdfs.Pages);
-        var late = TestPdfs.Open(pdfs.Pages) with { Budget = ResourceBudget.PdfiumDefault with { OpenTimeout = TimeSpan.Zero } };
+        // The first worker reads the request and never answers; the one started after it is the
+        // real worker.
+        var marker = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var real = TestPdfs.WorkerPath("023_part", "LandeNo.Pdf.Worker.Pdfium");
+        await using var engine = new PdfiumEngineClient(TestPdfs.Worker("/bin/sh", ResourceBudget.PdfiumDefault, "-c", $"if [ -e '{marker}' ]; then exec '{real}'; fi; touch '{marker}'; read line; exec sleep 30"), null!);
+        var late = TestPdfs.Open(pdfs.Pages) with { Budget = ResourceBudget.PdfiumDefault with { OpenTimeout = TimeSpan.FromMilliseconds(300) } };
 
-        var timedOut = await _engine.OpenAsync(late, CancellationToken.None);
-        var restarted = await _engine.GetPageInfoAsync(document, 0, CancellationToken.None);
+        var timedOut = await engine.OpenAsync(late, CancellationToken.None);
+        var restarted = await engine.OpenAsync(TestPdfs.Open(pdfs.Pages), CancellationToken.None);
+        File.Delete(marker);
 
         Assert.Equal(EngineErrorCode.DeadlineExceeded, timedOut.Error.Code);
-        // The new worker does not know the old worker's document.
-        Assert.Equal(EngineErrorCode.InvalidRequest, restarted.Error.Code);
+        Assert.True(restarted.IsSuccess);
     }
 
     [Fact]
