@@ -1093,7 +1093,7 @@ public sealed partial class MainShellWindow : Window
         UpdateConvertToPdfState();
     }
 
-    /// <summary>Adds a tab for a new document and selects it, or refreshes the open one.</summary>
+    /// <summary>Adds a tab for a new document or refreshes the open one, and selects it.</summary>
     public void UpsertDocument(ShellDocument document)
     {
         if (!_views.TryGetValue(document.Id, out var view))
@@ -1109,13 +1109,14 @@ public sealed partial class MainShellWindow : Window
             _views.Add(document.Id, view);
             view.UpdateDocument(document);
             _tabs.Items.Add(view.Tab);
-            _tabs.SelectedItem = view.Tab;
             UpdateEmptyWorkspace();
         }
         else
         {
             view.UpdateDocument(document);
         }
+
+        _tabs.SelectedItem = view.Tab;
 
         UpdatePrintState();
         UpdatePdfToolsState();

@@ -50,6 +50,9 @@ public sealed partial class App : System.Windows.Application
         if (existing is not null)
         {
             _workspace.Activate(existing.Id);
+            _window.UpsertDocument(new ShellDocument(existing.Id, existing.Current.Sources.Values.First().Source.DisplayName,
+                existing.Current.Pages.Length, existing.IsDirty,
+                _navigation.TryGetValue(existing.Id, out var navigator) ? navigator.CurrentPageIndex : 0, existing.Current.Revision.Value));
             _window.SetStatus(T("该 PDF 已经打开。", "This PDF is already open."));
             return existing.Id;
         }
