@@ -74,9 +74,6 @@ public enum WindowsPdfPrintStatus
 [SupportedOSPlatform("windows")]
 public sealed class WindowsPdfPrintService
 {
-    public IReadOnlyList<string> InstalledPrinters =>
-        PrinterSettings.InstalledPrinters.Cast<string>().ToArray();
-
     /// <summary>
     /// Checks the user's choices and binds them to a print document: a null or empty printer name
     /// means the Windows default printer.
