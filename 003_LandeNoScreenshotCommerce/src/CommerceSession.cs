@@ -16,7 +16,7 @@ public sealed class CommerceSession : ICommerceSession, IDisposable
     private readonly SemaphoreSlim operations = new(1, 1);
     private readonly IEntitlementCache cache;
     public bool IsProduction => false;
-    public PublicCommercialClient Purchase { get; }
+    public Release.PublicCommercialClient Purchase { get; }
     public ProductionEntitlementProvider Entitlements { get; }
     public string ProfileDirectory { get; }
     public LabConnection Connection { get; }
@@ -45,9 +45,11 @@ public sealed class CommerceSession : ICommerceSession, IDisposable
         var trust = new StaticTrustKeyStore(
             [new TrustedPublicKey(connection.KeyId, TrustRole.Entitlement, "ES256", Base64Url.Decode(connection.PublicKeySpki), DateTimeOffset.UnixEpoch, null)]);
         Entitlements = new ProductionEntitlementProvider(new HttpLicensingApiClient(LabBoundary.Client(connection.ServiceUrl)),
-            identity, keys, cache, trust, rollback, "landeno.screenshot", null);
-        Purchase = new PublicCommercialClient(LabBoundary.Client(connection.ServiceUrl), LabBoundary.Client(connection.ServiceUrl),
-            identity, keys, new ProtectedPublicCommercialStateStore(Path.Combine(ProfileDirectory, "purchase.bin"), protector), null);
+            identity, keys, cache, trust, rollback, "landeno.screenshot", null,
+            Release.ProductionLicensingConstants.ExpectedIssuer, Release.ProductionLicensingConstants.CommercialPdfCapability);
+        var policy = new LabPolicy();
+        Purchase = new Release.PublicCommercialClient(LabBoundary.Client(connection.ServiceUrl), LabBoundary.Client(connection.ServiceUrl),
+            identity, keys, new ProtectedPublicCommercialStateStore(Path.Combine(ProfileDirectory, "purchase.bin"), protector), PurchaseMarket.Cn, policy.AmountFen, policy.Currency, "wechat-pay");
     }
 
     public async Task<bool> EvaluateAsync(CancellationToken token = default)

@@ -40,6 +40,7 @@ public sealed class CommerceTests : IAsyncLifetime
         using ICommerceSession session = CommerceSession.Open(Connection());
         var order = await session.BeginAsync(CancellationToken.None);
         Assert.False(string.IsNullOrWhiteSpace(order.OrderId));
+        Assert.Equal(new PublicPrice(990, "CNY", "¥9.90", "CN", "wechat-pay"), order.Price);
         Assert.Contains(order.OrderId, session.LastMessage);
         Assert.True(Directory.Exists(LabBoundary.ProfilePath("lab_1")));
         var step = await session.PollOrderAsync(order.OrderId);
