@@ -26,9 +26,6 @@ public sealed class ImageDocument
     public int Width { get; }
     public int Height { get; }
     public IReadOnlyList<ImagePlacement> Images => images;
-    public IReadOnlyList<Mark> Marks => marks;
-    public bool CanUndo => marks.Count > 0;
-    public bool CanRedo => undone.Count > 0;
 
     public ImagePlacement? FindImage(Guid id) => images.FirstOrDefault(image => image.Id == id);
     public void AddImage(ImagePlacement image)
