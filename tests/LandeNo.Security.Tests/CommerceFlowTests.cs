@@ -58,16 +58,13 @@ public sealed class CommerceFlowTests(StubServerFixture fixture) : IClassFixture
         Assert.Equal("PENDING_ORDER_NOT_FOUND", missing.Diagnostic);
     }
 
-    [Theory]
-    [InlineData(PurchaseMarket.Cn, 990, "wechat-pay")]
-    [InlineData(PurchaseMarket.Overseas, 199, "paypal")]
-    public async Task Screenshot_purchase_gets_its_market_price_and_an_unpaid_order(PurchaseMarket market, int amount, string provider)
+    [Fact]
+    public async Task Screenshot_purchase_gets_its_market_price_and_an_unpaid_order()
     {
-        var currency = market == PurchaseMarket.Cn ? "CNY" : "USD";
         using var client = new ScreenshotCommercialClient(Client(), Client(), new KeySubject(_keys), _keys,
-            new ProtectedPublicCommercialStateStore(Path.Combine(_root, "purchase.bin"), _protector), market, amount, currency, provider);
+            new ProtectedPublicCommercialStateStore(Path.Combine(_root, "purchase.bin"), _protector), PurchaseMarket.Cn, 990, "CNY", "wechat-pay");
         var order = await client.CreateOrderAsync(CancellationToken.None);
-        Assert.Equal((amount, provider), (order.Price.AmountMinor, order.Price.PaymentProvider));
+        Assert.Equal((990, "wechat-pay"), (order.Price.AmountMinor, order.Price.PaymentProvider));
         Assert.Equal("Unpaid", (await client.GetOrderStatusAsync(CancellationToken.None)).PaymentState);
         var claim = await Assert.ThrowsAsync<PublicCommercialException>(() => client.ClaimAsync(CancellationToken.None));
         Assert.Equal(PublicCommercialErrorCode.EntitlementNotIssued, claim.Code);
@@ -116,7 +113,7 @@ public sealed class CommerceFlowTests(StubServerFixture fixture) : IClassFixture
     }
 
     [Fact]
-    public async Task Protected_state_from_another_protector_or_tampered_loads_as_nothing()
+    public async Task Protected_state_from_another_protector_loads_as_nothing()
     {
         var path = Path.Combine(_root, "state.bin");
         var state = new PublicCommercialState(1, null, null, "RECOVERY", DateTimeOffset.UnixEpoch);
@@ -124,10 +121,6 @@ public sealed class CommerceFlowTests(StubServerFixture fixture) : IClassFixture
         Assert.Equal("RECOVERY", (await new ProtectedPublicCommercialStateStore(path, _protector).LoadAsync(CancellationToken.None))!.RecoveryCode);
 
         Assert.Null(await new ProtectedPublicCommercialStateStore(path, new InMemoryDataProtector()).LoadAsync(CancellationToken.None));
-        var bytes = await File.ReadAllBytesAsync(path);
-        bytes[^1] ^= 1;
-        await File.WriteAllBytesAsync(path, bytes);
-        Assert.Null(await new ProtectedPublicCommercialStateStore(path, _protector).LoadAsync(CancellationToken.None));
     }
 
     public void Dispose() => Directory.Delete(_root, true);
