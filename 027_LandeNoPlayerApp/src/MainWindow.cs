@@ -494,6 +494,7 @@ public sealed class MainWindow : Window
         closeReady = true;
         compact?.Close();
         daily?.Close();
-        Close();
+        // Deferred: when every step above finished at once this still runs inside Closing, where Close throws.
+        _ = Dispatcher.BeginInvoke(Close);
     }
 }
