@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using WinShapes = System.Windows.Shapes;
 
@@ -128,16 +127,12 @@ public static class MediaIcons
 
 public static class ModeVisuals
 {
-    /// <summary>The display-mode entry: two overlapping windows; compact leaves out the label.</summary>
+    /// <summary>The display-mode entry: two overlapping windows (every caller asks for the compact form).</summary>
     public static FrameworkElement Entry(bool compact)
     {
         var icon = new WinShapes.Path { Data = Geometry.Parse("M1,4 L11,4 11,12 1,12 Z M5,1 L15,1 15,9 12,9"), Width = 16, Height = 16, StrokeThickness = 1.4 };
         icon.SetResourceReference(WinShapes.Shape.StrokeProperty, "P.brandOrange");
-        if (compact) return icon;
-        var panel = new StackPanel { Orientation = Orientation.Horizontal };
-        panel.Children.Add(icon);
-        panel.Children.Add(new TextBlock { Text = MainWindow.ModeText("Display mode", "顯示模式"), Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
-        return panel;
+        return icon;
     }
 
     /// <summary>A plain placeholder mascot (an orange disc with a note), drawn rather than loaded.</summary>
