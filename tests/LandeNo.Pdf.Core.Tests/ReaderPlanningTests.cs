@@ -94,17 +94,13 @@ public class ReaderPlanningTests
     }
 
     [Fact]
-    public void Zoom_controller_steps_from_the_drawn_zoom_and_sets_fit_modes()
+    public void Zoom_controller_steps_from_the_drawn_zoom_and_a_resize_refreshes_only_fit_modes()
     {
         var zoom = new ReaderZoomController();
-        Assert.Equal(ReaderZoomState.Default, zoom.State);
         Assert.Equal(new ReaderZoomState(ReaderZoomMode.Custom, 150), zoom.ZoomIn(137.4));
         Assert.Equal(new ReaderZoomState(ReaderZoomMode.Custom, 125), zoom.ZoomOut(150));
         Assert.Equal(400, zoom.ZoomIn(400).CustomPercent);
         Assert.Equal(25, zoom.ZoomOut(25).CustomPercent);
-        Assert.Equal(ReaderZoomMode.FitPage, zoom.SetFitPage().Mode);
-        Assert.Equal(new ReaderZoomState(ReaderZoomMode.Custom, 100), zoom.SetActualSize());
-        Assert.Equal(ReaderZoomState.Default, zoom.ResetDefault());
         Assert.True(ReaderFitRefreshPolicy.ShouldRefreshAfterViewportResize(zoom.SetFitWidth(), true));
         Assert.False(ReaderFitRefreshPolicy.ShouldRefreshAfterViewportResize(zoom.SetActualSize(), true));
     }

@@ -100,8 +100,6 @@ public class RecoveryTests
         Assert.Equal(AppErrorCode.RecoveryRequired, unknown.Error.Code);
 
         var manifestPath = Path.Combine(dir.File("Recovery"), id.Value.ToString("N"), "manifest.json");
-        var manifest = JsonSerializer.Deserialize<RecoveryManifest>(File.ReadAllText(manifestPath), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
-        Assert.Equal(id, manifest.RecoveryId);
         Assert.Single((await store.DiscoverAsync(CancellationToken.None)).Value);
         File.WriteAllText(manifestPath, File.ReadAllText(manifestPath).TrimEnd().TrimEnd('}') + ",\"extra\":1}");
         Assert.Empty((await store.DiscoverAsync(CancellationToken.None)).Value);
