@@ -351,6 +351,7 @@ public sealed partial class App : Application
             EntitlementLifecycleState.TrialActive => ShellEntitlementState.TrialActive,
             EntitlementLifecycleState.TrialExpired => ShellEntitlementState.TrialExpired,
             EntitlementLifecycleState.Activated => ShellEntitlementState.Activated,
+            EntitlementLifecycleState.LifetimeOffline => ShellEntitlementState.Activated,
             EntitlementLifecycleState.DTimeAuthorized => ShellEntitlementState.DTimeAuthorized,
             EntitlementLifecycleState.TesterActivated => ShellEntitlementState.TesterActivated,
             EntitlementLifecycleState.NotInitialized => ShellEntitlementState.NotInitialized,
