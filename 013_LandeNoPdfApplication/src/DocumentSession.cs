@@ -46,9 +46,9 @@ public sealed class DocumentSession
     {
         lock (_gate)
         {
-            // A save may only start from Editing, or from a restored recovery state so recovered
-            // edits can be saved, and never for a revision newer than the current one.
-            if (_state.Lifecycle is not (DocumentLifecycle.Editing or DocumentLifecycle.SourceIntegrityFailure) || revision.Value > _state.Current.Revision.Value) throw new DomainInvariantException(DomainErrorCode.InvalidTransition);
+            // A save may only start from Editing, and never for a revision newer than the current
+            // one.
+            if (_state.Lifecycle != DocumentLifecycle.Editing || revision.Value > _state.Current.Revision.Value) throw new DomainInvariantException(DomainErrorCode.InvalidTransition);
             _state = _state with { Lifecycle = DocumentLifecycle.Saving };
             return _state;
         }

@@ -148,9 +148,7 @@ public sealed class RecoveryLifecycleService
             var id = new DocumentId(DocumentId);
             var sources = Sources.Select(x => x.ToDomain()).ToArray();
             var snapshot = DocumentSnapshot.Create(id, new DocumentRevision(Revision), Pages.Select(x => new PageRef(new PageId(x.PageId), new PageOrigin(new SourceAssetId(x.SourceId), x.SourcePageIndex), new PageTransform(x.QuarterTurns))), sources);
-            // Whatever lifecycle was stored, a restored state always comes back as
-            // SourceIntegrityFailure, because both branches of the conditional produce that value.
-            var lifecycle = Enum.TryParse<DocumentLifecycle>(Lifecycle, true, out var parsed) && parsed is DocumentLifecycle.SourceIntegrityFailure ? parsed : DocumentLifecycle.SourceIntegrityFailure;
+            var lifecycle = Enum.TryParse<DocumentLifecycle>(Lifecycle, true, out var parsed) && Enum.IsDefined(parsed) ? parsed : DocumentLifecycle.SourceIntegrityFailure;
             return new DocumentState(id, lifecycle, snapshot, new DocumentRevision(SavedRevision), SaveTarget is null ? null : new SaveTarget(SaveTarget.Path, SaveTarget.ExplicitOverwrite), new RecoveryIdentity(RecoveryId));
         }
     }

@@ -246,7 +246,7 @@ public sealed partial class App : System.Windows.Application
                 // a save at the snapshot's revision. Each failure path below calls FailSave before
                 // returning.
                 session.BeginSave(current.Current.Revision);
-                if (rebaseAfterOverwrite)
+                if (rebaseAfterOverwrite && !activeViewerDetached)
                 {
                     if (!_opened.TryGetValue(id, out var activeDocument))
                     {

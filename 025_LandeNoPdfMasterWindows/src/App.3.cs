@@ -245,10 +245,10 @@ public sealed partial class App : System.Windows.Application
             foreach (var generation in _searchGenerations.Values) { generation.Cancellation.Cancel(); }
             foreach (var generation in _bookmarkGenerations.Values) { generation.Cancellation.Cancel(); }
             await _readerWorkScheduler.DisposeAsync().ConfigureAwait(false);
-            foreach (var recoverable in _recoverySessions.Values)
+            foreach (var recoverable in _recoverySessions.Values.Where(static r => !r.Session.Snapshot().IsDirty))
             {
-                // Sessions are marked clean on a normal exit, so they are not offered for recovery
-                // on the next start.
+                // Sessions without unsaved changes are marked clean on a normal exit, so they are
+                // not offered for recovery on the next start; the rest keep their journal.
                 try { await recoverable.MarkCleanAsync(CancellationToken.None).ConfigureAwait(false); } catch { }
             }
             if (_pdfium is not null)

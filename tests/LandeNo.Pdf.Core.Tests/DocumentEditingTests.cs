@@ -102,9 +102,6 @@ public class DocumentEditingTests
         session.BeginSave(revision);
         Assert.Equal(DocumentLifecycle.Editing, session.FailSave().Lifecycle);
         Assert.Equal(DocumentLifecycle.Editing, session.FailSave().Lifecycle);
-
-        var restored = new DocumentSession(Docs.State(1) with { Lifecycle = DocumentLifecycle.SourceIntegrityFailure });
-        Assert.Equal(DocumentLifecycle.Saving, restored.BeginSave(default).Lifecycle);
     }
 
     [Fact]

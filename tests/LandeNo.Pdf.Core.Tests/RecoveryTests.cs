@@ -39,7 +39,8 @@ public class RecoveryTests
         var replayed = session.Snapshot();
         Assert.Equal(expected.Current.Pages.ToArray(), replayed.Current.Pages.ToArray());
         Assert.Equal(expected.Current.Revision, replayed.Current.Revision);
-        Assert.Equal(DocumentLifecycle.SourceIntegrityFailure, replayed.Lifecycle);
+        Assert.Equal(DocumentLifecycle.Editing, replayed.Lifecycle);
+        Assert.Equal(DocumentLifecycle.Saving, session.BeginSave(replayed.Current.Revision).Lifecycle);
         Assert.True(replayed.IsDirty);
         Assert.True(session.CanUndo);
     }
