@@ -20,7 +20,17 @@ internal static class Program
         var preferences = VisualPreferences.Load();
         ScreenshotVisuals.Apply(app, preferences.Theme);
         var lab = Array.IndexOf(args, "--commerce-lab");
-        ICommerceSession? commerce = lab >= 0 && lab + 1 < args.Length ? CommerceSession.Open(args[lab + 1]) : ReleaseCommerceSession.TryOpen();
+        ICommerceSession? commerce = null;
+        if (lab < 0 || lab + 1 >= args.Length) commerce = ReleaseCommerceSession.TryOpen();
+        else
+        {
+            // A lab file the session refuses is reported, and the tool starts without commerce.
+            try { commerce = CommerceSession.Open(args[lab + 1]); }
+            catch (Exception exception) when (exception is System.IO.IOException or UnauthorizedAccessException or System.Text.Json.JsonException or System.IO.InvalidDataException or FormatException)
+            {
+                MessageBox.Show(exception.Message, "LandeNo Screenshot");
+            }
+        }
         app.Run(new MainWindow(preferences, commerce));
     }
 }

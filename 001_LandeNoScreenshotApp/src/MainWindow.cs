@@ -56,9 +56,10 @@ internal sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// Image editing needs paid access or an active local trial; the editor asks on every edit.
+    /// Image editing needs paid access from the production session or an active local trial; the
+    /// editor asks on every edit. A lab session's paid access never opens it.
     /// </summary>
-    private bool ImageEditingAllowed() => commerce?.HasPaidAccess() == true || trial.Check().Status == TrialStatus.Active;
+    private bool ImageEditingAllowed() => commerce is { IsProduction: true } && commerce.HasPaidAccess() || trial.Check().Status == TrialStatus.Active;
 
     private void ShowTrial(TrialAccess access) => status.Text = access.Status switch
     {

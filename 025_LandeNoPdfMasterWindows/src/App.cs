@@ -410,15 +410,17 @@ public sealed partial class App : Application
             applicationId: "landeno.pdf-master");
         // Payment and licensing use separate HttpClients with their own base addresses and a
         // 15-second timeout each, so a stalled server cannot hold startup indefinitely.
+        // LANDENO_COMMERCE_STUB_URL, the local stand-in server's own setting, points both at it.
+        Uri.TryCreate(Environment.GetEnvironmentVariable("LANDENO_COMMERCE_STUB_URL"), UriKind.Absolute, out var stubServer);
         var commercialClient = new PublicCommercialClient(
             new HttpClient
             {
-                BaseAddress = ProductionPublicEndpoints.Payment,
+                BaseAddress = stubServer ?? ProductionPublicEndpoints.Payment,
                 Timeout = TimeSpan.FromSeconds(15),
             },
             new HttpClient
             {
-                BaseAddress = ProductionPublicEndpoints.Licensing,
+                BaseAddress = stubServer ?? ProductionPublicEndpoints.Licensing,
                 Timeout = TimeSpan.FromSeconds(15),
             },
             systemIdentificationProvider,

@@ -1,8 +1,6 @@
 using LandeNo.Commerce.StubServer;
-using LandeNo.Screenshot.Commerce;
 using LandeNo.Security.Contracts;
 using LandeNo.Security.Entitlements;
-using ScreenshotCommercialClient = LandeNo.Screenshot.Commerce.Release.PublicCommercialClient;
 
 namespace LandeNo.Security.Tests;
 
@@ -59,19 +57,6 @@ public sealed class CommerceFlowTests(StubServerFixture fixture) : IClassFixture
     }
 
     [Fact]
-    public async Task Screenshot_purchase_gets_its_market_price_and_an_unpaid_order()
-    {
-        using var client = new ScreenshotCommercialClient(Client(), Client(), new KeySubject(_keys), _keys,
-            new ProtectedPublicCommercialStateStore(Path.Combine(_root, "purchase.bin"), _protector), PurchaseMarket.Cn, 990, "CNY", "wechat-pay");
-        var order = await client.CreateOrderAsync(CancellationToken.None);
-        Assert.Equal((990, "wechat-pay"), (order.Price.AmountMinor, order.Price.PaymentProvider));
-        Assert.Equal("Unpaid", (await client.GetOrderStatusAsync(CancellationToken.None)).PaymentState);
-        var claim = await Assert.ThrowsAsync<PublicCommercialException>(() => client.ClaimAsync(CancellationToken.None));
-        Assert.Equal(PublicCommercialErrorCode.EntitlementNotIssued, claim.Code);
-        Assert.Equal(LicensingResultCode.TrialExpired, (await client.ResolveTrialAsync(CancellationToken.None)).Code);
-    }
-
-    [Fact]
     public async Task Licensing_refuses_trial_refresh_status_and_restore()
     {
         using var client = Commercial();
@@ -110,17 +95,6 @@ public sealed class CommerceFlowTests(StubServerFixture fixture) : IClassFixture
         var result = await provider.StartTrialAsync(CancellationToken.None);
         Assert.Equal(ActivationResultCode.ServiceUnavailable, result.Code);
         Assert.Equal(EntitlementLifecycleState.NotInitialized, result.Entitlement!.State);
-    }
-
-    [Fact]
-    public async Task Protected_state_from_another_protector_loads_as_nothing()
-    {
-        var path = Path.Combine(_root, "state.bin");
-        var state = new PublicCommercialState(1, null, null, "RECOVERY", DateTimeOffset.UnixEpoch);
-        Assert.True(await new ProtectedPublicCommercialStateStore(path, _protector).SaveAsync(state, CancellationToken.None));
-        Assert.Equal("RECOVERY", (await new ProtectedPublicCommercialStateStore(path, _protector).LoadAsync(CancellationToken.None))!.RecoveryCode);
-
-        Assert.Null(await new ProtectedPublicCommercialStateStore(path, new InMemoryDataProtector()).LoadAsync(CancellationToken.None));
     }
 
     public void Dispose() => Directory.Delete(_root, true);

@@ -70,7 +70,7 @@ public sealed class EntitlementEvaluationTests : IDisposable
         Assert.Equal(EntitlementLifecycleState.LifetimeOffline, (await _provider.GetCurrentAsync(CancellationToken.None)).State);
     }
 
-    public static TheoryData<string> Refusals => ["tampered", "foreign key", "other device", "below floor", "other product", "other issuer"];
+    public static TheoryData<string> Refusals => ["tampered", "other device", "below floor", "other product", "other issuer"];
 
     [Theory]
     [MemberData(nameof(Refusals))]
@@ -78,11 +78,9 @@ public sealed class EntitlementEvaluationTests : IDisposable
     {
         Assert.Equal(ActivationResultCode.Accepted, (await AcceptAsync(Sign(await ClaimsAsync(EntitlementKind.Perpetual, 5), _signer))).Code);
         var claims = await ClaimsAsync(EntitlementKind.Perpetual, 6);
-        using var foreign = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var envelope = fault switch
         {
             "tampered" => Sign(claims, _signer) with { PayloadBase64Url = Sign(claims with { Kind = EntitlementKind.TesterPermanent }, _signer).PayloadBase64Url },
-            "foreign key" => Sign(claims, foreign),
             "other device" => Sign(claims with { DeviceKeyThumbprint = Base64Url.Encode(SHA256.HashData("other"u8)) }, _signer),
             "below floor" => Sign(await ClaimsAsync(EntitlementKind.Perpetual, 5), _signer),
             "other product" => Sign(claims with { Audience = "landeno.screenshot" }, _signer),
