@@ -103,6 +103,9 @@ public sealed class PlaybackCoordinatorTests : IDisposable
         // Play on a faulted track tries the load again.
         await player.PlayPause();
         Assert.Equal("Faulted", player.Snapshot.State);
+        // The saved session's loader drops what the probe refuses with these, instead of failing.
+        Assert.Throws<IOException>(() => SourceProbe.Read(junk));
+        Assert.Throws<NotSupportedException>(() => SourceProbe.Read(player.Queue.Items[1].Path));
     }
 
     [Fact]

@@ -14,5 +14,5 @@ public sealed record QueueEntry(Guid Id,string Path){public string Name=>System.
 
 public static class SourceProbe{
  /// <summary>Throws IOException (missing, unreadable or malformed), ArgumentException or NotSupportedException (not integer PCM WAV).</summary>
- public static AudioInfo Read(string path){using var stream=File.OpenRead(path);return PcmWaveProbe.Read(stream);}
+ public static AudioInfo Read(string path){using var stream=File.OpenRead(path);try{return PcmWaveProbe.Read(stream);}catch(InvalidDataException malformed){throw new IOException(malformed.Message,malformed);}}
 }
