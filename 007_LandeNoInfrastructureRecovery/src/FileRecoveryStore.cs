@@ -33,7 +33,10 @@ public sealed class FileRecoveryStore(string rootDirectory, TimeProvider? timePr
             // Appending requires an existing manifest, so BeginAsync must run first for the
             // session.
             string directory = DirectoryFor(id); if (!File.Exists(Path.Combine(directory, "manifest.json"))) return Fail(AppErrorCode.RecoveryRequired, "Recovery session does not exist."); cancellationToken.ThrowIfCancellationRequested();
-            byte[] data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(record, Json) + Environment.NewLine);
+            // The payload is stored in the serializer's own form with its digest taken over that
+            // form, so a payload written with other spacing or escapes still rehashes on read.
+            JsonElement stored = JsonSerializer.SerializeToElement(record.Payload, Json);
+            byte[] data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(record with { Payload = stored, PayloadSha256 = Hash(stored) }, Json) + Environment.NewLine);
             await using FileStream stream = new(Path.Combine(directory, "operations.jsonl"), FileMode.Append, FileAccess.Write, FileShare.Read, 4096, FileOptions.WriteThrough);
             // CancellationToken.None is used once the file is open so a cancel cannot leave a
             // partial line; Flush(true) forces the bytes to disk before success is returned.

@@ -7,7 +7,8 @@ namespace LandeNo.Pdf.Application;
 
 /// <summary>
 /// Wraps a DocumentSession so every apply, undo and redo is appended to the recovery journal before
-/// it changes the in-memory state; a failed append leaves the session untouched.
+/// it changes the in-memory state (an undo or redo that starts a new journal goes into its snapshot
+/// instead); a failed append leaves the session untouched.
 /// </summary>
 public sealed class RecoverableDocumentSession
 {
@@ -89,6 +90,16 @@ public sealed class RecoverableDocumentSession
             {
                 return Outcome<DocumentState, AppError>.Failure(new AppError(AppErrorCode.ConfigurationInvalid, Guid.NewGuid().ToString("N"), undo ? "No operation to undo." : "No operation to redo."));
             }
+            if (!_active)
+            {
+                // A new journal's snapshot holds no history to undo or redo against, so it is taken
+                // after the step and the step itself is not journaled; a failed start steps back.
+                var stepped = undo ? Session.Undo() : Session.Redo();
+                var started = await RecordAsync(null, cancellationToken).ConfigureAwait(false);
+                if (started.IsSuccess) return Outcome<DocumentState, AppError>.Success(stepped);
+                if (undo) Session.Redo(); else Session.Undo();
+                return Outcome<DocumentState, AppError>.Failure(started.Error!);
+            }
             var action = new RecoveryLifecycleService.ActionDto(kind, null);
             var recorded = await RecordAsync(action, cancellationToken).ConfigureAwait(false);
             return recorded.IsSuccess
@@ -98,7 +109,7 @@ public sealed class RecoverableDocumentSession
         finally { _gate.Release(); }
     }
 
-    private async Task<Outcome<Unit, AppError>> RecordAsync(RecoveryLifecycleService.ActionDto action, CancellationToken cancellationToken)
+    private async Task<Outcome<Unit, AppError>> RecordAsync(RecoveryLifecycleService.ActionDto? action, CancellationToken cancellationToken)
     {
         // After MarkCleanAsync the journal is gone; a new manifest carrying a protected snapshot
         // of the current state must be stored before any action can be appended against it.
@@ -114,6 +125,7 @@ public sealed class RecoverableDocumentSession
             if (!started.IsSuccess) return started;
             _active = true;
         }
+        if (action is null) return Outcome<Unit, AppError>.Success(Unit.Value);
         var protectedAction = RecoveryLifecycleService.ProtectAction(action, _protector);
         if (!protectedAction.IsSuccess) return Outcome<Unit, AppError>.Failure(protectedAction.Error!);
         var payload = JsonSerializer.SerializeToElement(new { protectedEvent = protectedAction.Value });

@@ -107,6 +107,33 @@ public class RecoveryTests
     }
 
     [Fact]
+    public async Task Store_reads_back_a_payload_written_with_spacing_and_non_ascii_text()
+    {
+        using var dir = new TempDir();
+        var (recoverable, store, _) = await Start(dir);
+        var id = recoverable.Session.Snapshot().RecoveryIdentity;
+        var payload = JsonDocument.Parse("{ \"protectedEvent\": \"é\" }").RootElement;
+        Assert.True((await store.AppendAsync(id, new RecoveryRecord(0, "apply", payload, FileRecoveryStore.Hash(payload), DateTimeOffset.UtcNow), CancellationToken.None)).IsSuccess);
+        var read = Assert.Single((await store.ReadAsync(id, CancellationToken.None)).Value);
+        Assert.Equal("é", read.Payload.GetProperty("protectedEvent").GetString());
+    }
+
+    [Fact]
+    public async Task An_undo_after_a_clean_save_is_restored()
+    {
+        using var dir = new TempDir();
+        var (recoverable, _, service) = await Start(dir);
+        var original = recoverable.Session.Snapshot().Current.Pages.ToArray();
+        await recoverable.ApplyAsync(Rotate(recoverable.Session.Snapshot(), 0), CancellationToken.None);
+        Assert.True((await recoverable.MarkCleanAsync(CancellationToken.None)).IsSuccess);
+        Assert.True((await recoverable.UndoAsync(CancellationToken.None)).IsSuccess);
+
+        var restored = (await service.RestoreAsync(CancellationToken.None)).Value;
+        Assert.Equal(0, restored.IgnoredEntries);
+        Assert.Equal(original, Assert.Single(restored.Sessions).Session.Snapshot().Current.Pages.ToArray());
+    }
+
+    [Fact]
     public async Task Cleanup_deletes_clean_and_expired_sessions()
     {
         using var dir = new TempDir();
