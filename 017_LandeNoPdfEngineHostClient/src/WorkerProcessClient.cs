@@ -279,6 +279,8 @@ public sealed class WorkerProcessClient : IAsyncDisposable
             // a reused value.
             var generation = checked(Volatile.Read(ref _generation) + 1);
             Volatile.Write(ref _generation, generation);
+            // A worker that exited on its own is released here, as Abort releases a killed one.
+            _process?.Dispose();
             _process = process;
             _stdin = process.StandardInput;
             _stdin.AutoFlush = true;

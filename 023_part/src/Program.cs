@@ -128,13 +128,14 @@ internal sealed class PdfiumWorker : IWorkerRequestHandler, IAsyncDisposable
         // reaches native code.
         ProtocolValidator.ValidateBitmap(request.Bitmap);
         cancellationToken.ThrowIfCancellationRequested();
-        var page = LoadPage(request.DocumentToken, request.PageIndex);
 
         // A rooted MapName is a file that backs the map, where named maps are not supported.
         using var mapped = Path.IsPathFullyQualified(request.Bitmap.MapName)
             ? MemoryMappedFile.CreateFromFile(request.Bitmap.MapName, FileMode.Open, null, 0, MemoryMappedFileAccess.ReadWrite)
             : MemoryMappedFile.OpenExisting(request.Bitmap.MapName, MemoryMappedFileRights.ReadWrite);
         using var accessor = mapped.CreateViewAccessor(0, request.Bitmap.Capacity, MemoryMappedFileAccess.ReadWrite);
+        // The page is loaded once the view exists, so a mapping that fails leaves no page open.
+        var page = LoadPage(request.DocumentToken, request.PageIndex);
         byte* basePointer = null;
         // The pointer stays pinned until ReleasePointer, which must run even if rendering throws.
         accessor.SafeMemoryMappedViewHandle.AcquirePointer(ref basePointer);
@@ -328,12 +329,13 @@ internal sealed class PdfiumWorker : IWorkerRequestHandler, IAsyncDisposable
         }
 
         // Long titles are cut to 2048 bytes, which is at most 1023 characters after the
-        // terminator.
+        // terminator. The buffer takes the whole title, because PDFium leaves a smaller buffer
+        // unwritten.
         var bufferBytes = Math.Min(requiredBytes, (uint)MaximumBookmarkTitleBytes);
-        var buffer = Marshal.AllocHGlobal(checked((int)bufferBytes));
+        var buffer = Marshal.AllocHGlobal(checked((int)requiredBytes));
         try
         {
-            var copiedBytes = PdfiumNative.FPDFBookmark_GetTitle(bookmark, buffer, bufferBytes);
+            var copiedBytes = PdfiumNative.FPDFBookmark_GetTitle(bookmark, buffer, requiredBytes);
             // Bytes become UTF-16 units, minus the terminator. Copying 2048 bytes gives 1023
             // characters, and the floor at 0 handles odd or tiny counts.
             var characterCount = Math.Max(0, checked((int)Math.Min(copiedBytes, bufferBytes)) / sizeof(ushort) - 1);

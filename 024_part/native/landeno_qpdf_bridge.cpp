@@ -128,7 +128,7 @@ std::string text(uint8_t const* value, size_t length)
 } // namespace
 
 extern "C" {
-uint32_t ro_qpdf_abi_version() { return 1u << 16; }
+uint32_t ro_qpdf_abi_version() { return 1u << 16 | 2u; }
 
 // Reads every object and decodes every stream; warnings are counted in the result.
 int ro_qpdf_validate_v1(uint8_t const* input, size_t input_length, uint8_t const* password, size_t password_length,

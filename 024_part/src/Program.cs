@@ -10,9 +10,10 @@ internal sealed class QpdfWorker : IWorkerRequestHandler, IAsyncDisposable
 {
     public QpdfWorker()
     {
-        // The bridge must report exactly this ABI value. Otherwise the worker refuses to start
-        // rather than calling entry points whose signatures may differ.
-        if (QpdfNative.ro_qpdf_abi_version() != 1U << 16)
+        // The bridge must report exactly ABI 1.2 (major in the high 16 bits, minor in the low).
+        // Otherwise the worker refuses to start rather than calling entry points whose signatures
+        // may differ.
+        if (QpdfNative.ro_qpdf_abi_version() != (1U << 16 | 2))
         {
             throw new InvalidOperationException("qpdf bridge ABI mismatch.");
         }

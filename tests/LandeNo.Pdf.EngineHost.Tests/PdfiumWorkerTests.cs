@@ -111,7 +111,7 @@ public sealed class PdfiumWorkerTests(TestPdfs pdfs) : IClassFixture<TestPdfs>, 
         var bookmarks = await _engine.GetBookmarksAsync(document, CancellationToken.None);
 
         string Show(BookmarkNode node) => $"{node.Title}:{node.PageIndex?.ToString() ?? "-"}[{string.Join(",", node.Children.Select(Show))}]";
-        Assert.Equal("Part One:0[Section Two:1[],No Target:-[]],Part Three:2[]", string.Join(",", bookmarks.Value.Select(Show)));
+        Assert.Equal($"Part One:0[Section Two:1[],{TestPdfs.LongTitle[..1023]}:-[]],Part Three:2[]", string.Join(",", bookmarks.Value.Select(Show)));
     }
 
     [Fact]

@@ -13,6 +13,8 @@ namespace LandeNo.Pdf.EngineHost.Tests;
 /// </summary>
 public sealed class TestPdfs : IDisposable
 {
+    /// <summary>The outline's last title: longer than the 1023 characters a title is cut to.</summary>
+    public static readonly string LongTitle = "No Target " + new string('x', 1100);
     public static readonly string[] PageTexts = ["Alpha page one hello", "Beta page two Hello", "Gamma page three helloworld"];
     public string Folder { get; } = Directory.CreateTempSubdirectory("landeno-pdf-tests-").FullName;
     public string Pages => Path.Combine(Folder, "pages.pdf");
@@ -57,7 +59,7 @@ public sealed class TestPdfs : IDisposable
         objects.Add("<< /Title (Part One) /Parent 12 0 R /Next 14 0 R /First 15 0 R /Last 16 0 R /Count 2 /Dest [3 0 R /Fit] >>");
         objects.Add("<< /Title (Part Three) /Parent 12 0 R /Prev 13 0 R /A << /S /GoTo /D [5 0 R /Fit] >> >>");
         objects.Add("<< /Title (Section Two) /Parent 13 0 R /Next 16 0 R /Dest [4 0 R /XYZ 0 792 0] >>");
-        objects.Add("<< /Title (No Target) /Parent 13 0 R /Prev 15 0 R >>");
+        objects.Add("<< /Title (" + LongTitle + ") /Parent 13 0 R /Prev 15 0 R >>");
 
         var pdf = new StringBuilder("%PDF-1.7\n");
         var offsets = new List<int>();
