@@ -143,8 +143,11 @@ public sealed class ImageToPdfService
             {
                 if (targetExists && backup is not null && File.Exists(backup))
                 {
-                    // Restores the previous target from the backup taken during the replace.
-                    File.Replace(backup, target, null, ignoreMetadataErrors: true);
+                    // Restores the previous target from the backup taken during the replace. The
+                    // field is cleared first, so a restore that throws leaves the backup on disk.
+                    var previous = backup;
+                    backup = null;
+                    File.Replace(previous, target, null, ignoreMetadataErrors: true);
                 }
                 else
                 {
@@ -289,15 +292,14 @@ public sealed class ImageToPdfService
                         ? bitmapFrame.DpiY
                         : 96;
 
-                    // PDF user-space units are points (1/72 inch).
-                    var naturalWidth = Math.Clamp(
+                    // PDF user-space units are points (1/72 inch). Only the floor is applied here;
+                    // the scale below keeps both sides within 14,400 at the image's aspect ratio.
+                    var naturalWidth = Math.Max(
                         bitmapFrame.PixelWidth * 72.0 / sourceDpiX,
-                        1,
-                        14_400);
-                    var naturalHeight = Math.Clamp(
+                        1);
+                    var naturalHeight = Math.Max(
                         bitmapFrame.PixelHeight * 72.0 / sourceDpiY,
-                        1,
-                        14_400);
+                        1);
 
                     var scale = Math.Min(
                         1.0,

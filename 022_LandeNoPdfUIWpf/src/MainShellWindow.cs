@@ -1578,10 +1578,11 @@ public sealed partial class MainShellWindow : Window
             AutomationProperties.SetAutomationId(_closeButton, $"DocumentClose-{documentId.Value:N}");
             AutomationProperties.SetName(_closeButton, "关闭文档");
             // The header TabItem can swallow mouse input for tab selection, so the release is
-            // caught in the tunnelling phase with handledEventsToo. The source must lie inside the
-            // close button, so a click elsewhere on the header only selects the tab. Marking it
+            // caught in the tunnelling phase with handledEventsToo. Only a left release counts, and
+            // the source must lie inside the close button, so a click elsewhere on the header only
+            // selects the tab. Marking it
             // handled keeps the button's own release handling from also acting on it.
-            _closeButton.AddHandler(Mouse.PreviewMouseUpEvent, new MouseButtonEventHandler((_, mouse) => { if (IsDescendantOf(mouse.OriginalSource as DependencyObject, _closeButton)) { closeRequested(_documentId); mouse.Handled = true; } }), handledEventsToo: true);
+            _closeButton.AddHandler(Mouse.PreviewMouseUpEvent, new MouseButtonEventHandler((_, mouse) => { if (mouse.ChangedButton == MouseButton.Left && IsDescendantOf(mouse.OriginalSource as DependencyObject, _closeButton)) { closeRequested(_documentId); mouse.Handled = true; } }), handledEventsToo: true);
             // Covers invocations that do not come from a pointer release, such as raising Click
             // directly in RequestCloseForTest. The button is not focusable, so keyboard activation
             // does not reach it.
