@@ -112,8 +112,9 @@ public sealed class OfficeNativeProvider
                 }
 
                 // The committed file is validated again because the move or replace could leave
-                // different content at the target.
-                var committed = await _validator.ValidateAsync(target, cancellationToken).ConfigureAwait(false);
+                // different content at the target. No cancellation token is passed: once the
+                // target is replaced, the check and any rollback must finish.
+                var committed = await _validator.ValidateAsync(target, CancellationToken.None).ConfigureAwait(false);
                 if (!committed.IsValid || committed.PageCount is <= 0)
                 {
                     // When a backup exists, the previous target is restored; a target that did not
@@ -242,9 +243,9 @@ public sealed class OfficeNativeProvider
                 }
             }
 
-            // After the completed event the worker is allowed to exit, and then an owned Office
-            // process that is still running is killed.
-            await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
+            // After the completed event the worker is allowed to exit within the caller's timeout
+            // and cancellation, and then an owned Office process that is still running is killed.
+            await process.WaitForExitAsync(linked.Token).ConfigureAwait(false);
             var cleanup = TryKillOwnedOffice(ownedPid, ownedStartTicks, ownedName, request.PreexistingOfficeProcessIds);
             return new WorkerRunResult(value.Success, value.ErrorCode, value.SafeMessage, ownedPid, cleanup, peak);
         }
@@ -258,7 +259,7 @@ public sealed class OfficeNativeProvider
                 ? "OFFICE_START_TIMEOUT"
                 : timeoutSource.IsCancellationRequested && !cancellationToken.IsCancellationRequested
                     ? "TIMEOUT" : "CANCELLED";
-            return new WorkerRunResult(false, code, code == "TIMEOUT" ? "Office 转换超时。" : "已取消转换。", ownedPid, cleanup, peak);
+            return new WorkerRunResult(false, code, code == "CANCELLED" ? "已取消转换。" : "Office 转换超时。", ownedPid, cleanup, peak);
         }
         catch
         {

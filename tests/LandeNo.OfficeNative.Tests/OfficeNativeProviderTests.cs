@@ -148,6 +148,7 @@ public sealed class OfficeNativeProviderTests : IDisposable
             ("exit 64", 30, "WORKER_PROTOCOL_FAILURE"),
             ("echo \"{\\\"protocolVersion\\\":1,\\\"requestId\\\":\\\"$id\\\",\\\"event\\\":\\\"ownership\\\",\\\"success\\\":true,\\\"ownedOfficeProcessId\\\":$$}\"\nprintf '%%PDF-1.7' > \"$staging\"\nsleep 10\nev completed true NONE", 0.5, "TIMEOUT"),
             ("ev ownership true NONE\nprintf 'garbage' > \"$staging\"\nev completed true NONE", 30, "OUTPUT_VALIDATION_FAILED"),
+            (Converts + "\nsleep 10", 0.5, "TIMEOUT"),
         };
         foreach (var c in cases)
         {
