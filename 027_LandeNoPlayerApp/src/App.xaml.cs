@@ -131,10 +131,10 @@ public partial class App : Application
         AnalyticsEnabled = false;
         try
         {
-            // Collected data is removed before the disabled choice is written; if cleanup fails,
-            // the disabled choice is not written either.
-            ProductTelemetry.Cleanup(AnalyticsRoot);
+            // The disabled choice is written before collected data is removed, so a cleanup that
+            // fails still leaves analytics off at the next launch.
             AnalyticsChoiceStore.Write(AnalyticsRoot, false);
+            ProductTelemetry.Cleanup(AnalyticsRoot);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
     }

@@ -33,7 +33,7 @@ public sealed class PlaybackCoordinator : IAsyncDisposable
   /// Existing and new entries are normalized together, so duplicates across the old queue and the
   /// new paths count toward LastRejectedCount.
   /// </summary>
-  public Task Add(IEnumerable<string> paths)=>Run(async()=>{var entries=paths.Select(path=>new QueueEntry(Guid.NewGuid(),path));var normalized=QueueContract.Normalize(Queue.Items.Concat(entries),out var rejected);LastRejectedCount=rejected;Queue.Items.Clear();Queue.Items.AddRange(normalized);traversal.Synchronize(Queue);if(Queue.Current is null&&Queue.Items.Count>0)await SelectCore(Queue.Items[0]);traversal.Reset(Queue);});
+  public Task Add(IEnumerable<string> paths)=>Run(async()=>{var entries=paths.Select(path=>new QueueEntry(Guid.NewGuid(),path));var normalized=QueueContract.Normalize(Queue.Items.Concat(entries),out var rejected);LastRejectedCount=rejected;Queue.Items.Clear();Queue.Items.AddRange(normalized);traversal.Synchronize(Queue);if(Queue.Current is null&&Queue.Items.Count>0){await SelectCore(Queue.Items[0]);traversal.Reset(Queue);}});
   public Task Select(Guid id)=>Run(async()=>{if(Queue.Items.Find(x=>x.Id==id) is QueueEntry entry)await SelectCore(entry);traversal.Reset(Queue);});
   public Task Next(int direction)=>Run(async()=>{var entry=traversal.Move(Queue,direction);if(entry is not null)await SelectCore(entry);});
   public Task PlayPause()=>Run(async()=>{if(Queue.Current is null){if(Queue.Items.Count>0) { await SelectCore(Queue.Items[0]); traversal.Reset(Queue); }return;}if(Snapshot.State is "Faulted" or "Empty")await SelectCore(Queue.Current);else await Apply(new(Snapshot.State=="Playing"?"Pause":"Play",null,0));});

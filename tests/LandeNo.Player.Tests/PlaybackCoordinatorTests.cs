@@ -137,6 +137,10 @@ public sealed class PlaybackCoordinatorTests : IDisposable
         Assert.Equal(visited[1], Current(player));
         await player.Next(1);
         Assert.Equal(visited[2], Current(player));
+        // Adding to the queue keeps the shuffle history.
+        await player.Add([Wave("d.wav", 2)]);
+        await player.Next(-1);
+        Assert.Equal(visited[1], Current(player));
     }
 
     [Fact]
