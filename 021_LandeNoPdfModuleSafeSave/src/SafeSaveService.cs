@@ -154,8 +154,11 @@ public sealed class EngineOutputValidationService : IOutputValidationService
         var structure = await _qpdf.ValidateAsync(stagingPath, passwordUtf8, ResourceBudget.QpdfDefault, cancellationToken).ConfigureAwait(false);
         if (!structure.IsSuccess || !structure.Value.IsValid) return Fail("qpdf validation failed.");
         var opened = await _pdfium.OpenAsync(new PdfOpenRequest(stagingPath, passwordUtf8, ResourceBudget.PdfiumDefault, Guid.NewGuid().ToString("N")), cancellationToken).ConfigureAwait(false);
-        if (opened.IsSuccess && opened.Value.PageCount != expectedPageCount) await _pdfium.CloseAsync(opened.Value.Token, cancellationToken).ConfigureAwait(false);
-        if (!opened.IsSuccess || opened.Value.PageCount != expectedPageCount) return Fail("PDFium reopen/page-count validation failed.");
+        if (!opened.IsSuccess || opened.Value.PageCount != expectedPageCount)
+        {
+            if (opened.IsSuccess) await _pdfium.CloseAsync(opened.Value.Token, cancellationToken).ConfigureAwait(false);
+            return Fail("PDFium reopen/page-count validation failed.");
+        }
         // The handle is released before the file is reopened for hashing.
         await _pdfium.CloseAsync(opened.Value.Token, cancellationToken).ConfigureAwait(false);
         await using var stream = new FileStream(stagingPath, FileMode.Open, FileAccess.Read, FileShare.Read);

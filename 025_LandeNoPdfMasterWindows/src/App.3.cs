@@ -185,8 +185,11 @@ public sealed partial class App : System.Windows.Application
                 state.Current.Sources.Values.First().Source.DisplayName,
                 (password, token) => _pdfium.OpenAsync(new PdfOpenRequest(source, password, ResourceBudget.PdfiumDefault, "recovery"), token),
                 CancellationToken.None).ConfigureAwait(true);
-            if (opened.IsSuccess && opened.Value.PageCount != state.Current.Sources.Values.First().PageCount) { await _pdfium.CloseAsync(opened.Value.Token, CancellationToken.None).ConfigureAwait(true); }
-            if (!opened.IsSuccess || opened.Value.PageCount != state.Current.Sources.Values.First().PageCount) { continue; }
+            if (!opened.IsSuccess || opened.Value.PageCount != state.Current.Sources.Values.First().PageCount)
+            {
+                if (opened.IsSuccess) { await _pdfium.CloseAsync(opened.Value.Token, CancellationToken.None).ConfigureAwait(true); }
+                continue;
+            }
             // A file already open keeps its session; the duplicate's engine handle is released
             // instead of being stored under a second id.
             if (!ReferenceEquals(_workspace.Add(recoverable.Session), recoverable.Session))
