@@ -129,7 +129,7 @@ public sealed class PdfiumWorkerTests(TestPdfs pdfs) : IClassFixture<TestPdfs>, 
     [Fact]
     public async Task Shutdown_EndsTheWorker_AndStartsNoneWhenNoneRuns()
     {
-        var worker = TestPdfs.Worker(TestPdfs.WorkerPath("023_part", "LandeNo.Pdf.Worker.Pdfium"), ResourceBudget.PdfiumDefault);
+        var worker = TestPdfs.Worker(TestPdfs.WorkerPath("LandeNo.Pdf.Worker.Pdfium", "LandeNo.Pdf.Worker.Pdfium"), ResourceBudget.PdfiumDefault);
         await using var engine = new PdfiumEngineClient(worker, null!);
         Assert.True((await engine.ShutdownAsync()).IsSuccess);
         Assert.False(worker.IsRunning);
@@ -148,7 +148,7 @@ public sealed class PdfiumWorkerTests(TestPdfs pdfs) : IClassFixture<TestPdfs>, 
         // The first worker reads the request and never answers; the one started after it is the
         // real worker.
         var marker = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        var real = TestPdfs.WorkerPath("023_part", "LandeNo.Pdf.Worker.Pdfium");
+        var real = TestPdfs.WorkerPath("LandeNo.Pdf.Worker.Pdfium", "LandeNo.Pdf.Worker.Pdfium");
         await using var engine = new PdfiumEngineClient(TestPdfs.Worker("/bin/sh", ResourceBudget.PdfiumDefault, "-c", $"if [ -e '{marker}' ]; then exec '{real}'; fi; touch '{marker}'; read line; exec sleep 30"), null!);
         var late = TestPdfs.Open(pdfs.Pages) with { Budget = ResourceBudget.PdfiumDefault with { OpenTimeout = TimeSpan.FromMilliseconds(300) } };
 

@@ -36,7 +36,7 @@ public sealed class ProtocolTests
     [Fact]
     public async Task Worker_AnswersABadLineAndATestOperationWithErrors_AndKeepsServing()
     {
-        var start = new ProcessStartInfo(TestPdfs.WorkerPath("023_part", "LandeNo.Pdf.Worker.Pdfium")) { RedirectStandardInput = true, RedirectStandardOutput = true };
+        var start = new ProcessStartInfo(TestPdfs.WorkerPath("LandeNo.Pdf.Worker.Pdfium", "LandeNo.Pdf.Worker.Pdfium")) { RedirectStandardInput = true, RedirectStandardOutput = true };
         using var worker = Process.Start(start)!;
         string Line(string operation) => JsonSerializer.Serialize(new WorkerRequest(ProtocolVersion.Current, Guid.NewGuid(), operation, ProtocolJson.ToElement(new EmptyPayload())), ProtocolJson.Options);
         await worker.StandardInput.WriteAsync("not json\n" + Line("crash-test") + "\n" + Line("shutdown") + "\n");

@@ -96,7 +96,7 @@ public sealed class TestPdfs : IDisposable
         new(new WorkerLaunchOptions(path, arguments, TimeSpan.FromSeconds(10), budget.SoftWorkerWorkingSetBytes, budget.HardWorkerWorkingSetBytes), new PollingWorkerSandbox());
 
     public static PdfiumEngineClient Pdfium() =>
-        new(Worker(WorkerPath("023_part", "LandeNo.Pdf.Worker.Pdfium"), ResourceBudget.PdfiumDefault), new FileBackedSharedMemoryLeaseFactory());
+        new(Worker(WorkerPath("LandeNo.Pdf.Worker.Pdfium", "LandeNo.Pdf.Worker.Pdfium"), ResourceBudget.PdfiumDefault), new FileBackedSharedMemoryLeaseFactory());
 
     public static QpdfEngineClient Qpdf() => new(Worker(WorkerPath("024_part", "LandeNo.Pdf.Worker.Qpdf"), ResourceBudget.QpdfDefault));
 
