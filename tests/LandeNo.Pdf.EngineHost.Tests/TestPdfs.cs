@@ -98,7 +98,7 @@ public sealed class TestPdfs : IDisposable
     public static PdfiumEngineClient Pdfium() =>
         new(Worker(WorkerPath("LandeNo.Pdf.Worker.Pdfium", "LandeNo.Pdf.Worker.Pdfium"), ResourceBudget.PdfiumDefault), new FileBackedSharedMemoryLeaseFactory());
 
-    public static QpdfEngineClient Qpdf() => new(Worker(WorkerPath("024_part", "LandeNo.Pdf.Worker.Qpdf"), ResourceBudget.QpdfDefault));
+    public static QpdfEngineClient Qpdf() => new(Worker(WorkerPath("LandeNo.Pdf.Worker.Qpdf", "LandeNo.Pdf.Worker.Qpdf"), ResourceBudget.QpdfDefault));
 
     public static PdfOpenRequest Open(string path, string? password = null) =>
         new(path, password is null ? null : Encoding.UTF8.GetBytes(password), ResourceBudget.PdfiumDefault, "test");
