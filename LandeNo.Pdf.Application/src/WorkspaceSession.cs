@@ -1,6 +1,8 @@
+using LandeNo.Pdf.Domain;
+
 namespace LandeNo.Pdf.Application;
 
-public sealed record WorkspaceState(IReadOnlyList<LandeNo.Pdf.Domain.DocumentState> Documents, LandeNo.Pdf.Domain.DocumentId? ActiveDocumentId);
+public sealed record WorkspaceState(IReadOnlyList<DocumentState> Documents, DocumentId? ActiveDocumentId);
 
 /// <summary>
 /// Keeps open documents in opening order and tracks the active one; every member takes _gate, so
@@ -9,9 +11,9 @@ public sealed record WorkspaceState(IReadOnlyList<LandeNo.Pdf.Domain.DocumentSta
 public sealed class WorkspaceSession
 {
     private readonly object _gate = new();
-    private readonly List<LandeNo.Pdf.Domain.DocumentId> _order = [];
-    private readonly Dictionary<LandeNo.Pdf.Domain.DocumentId, DocumentSession> _documents = [];
-    private LandeNo.Pdf.Domain.DocumentId? _active;
+    private readonly List<DocumentId> _order = [];
+    private readonly Dictionary<DocumentId, DocumentSession> _documents = [];
+    private DocumentId? _active;
 
     public WorkspaceState Snapshot()
     {
@@ -21,7 +23,7 @@ public sealed class WorkspaceSession
         }
     }
 
-    public DocumentSession Add(LandeNo.Pdf.Domain.DocumentState state)
+    public DocumentSession Add(DocumentState state)
     {
         return Add(new DocumentSession(state));
     }
@@ -43,12 +45,12 @@ public sealed class WorkspaceSession
         }
     }
 
-    public bool TryGet(LandeNo.Pdf.Domain.DocumentId id, out DocumentSession session)
+    public bool TryGet(DocumentId id, out DocumentSession session)
     {
         lock (_gate) return _documents.TryGetValue(id, out session!);
     }
 
-    public void Activate(LandeNo.Pdf.Domain.DocumentId id)
+    public void Activate(DocumentId id)
     {
         lock (_gate)
         {
@@ -57,7 +59,7 @@ public sealed class WorkspaceSession
         }
     }
 
-    public bool Remove(LandeNo.Pdf.Domain.DocumentId id)
+    public bool Remove(DocumentId id)
     {
         lock (_gate)
         {
