@@ -19,7 +19,7 @@ public sealed class RecoveryLifecycleService
     /// Unknown JSON members are rejected, so any payload whose shape differs from these records
     /// fails to decode and is skipped.
     /// </summary>
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow };
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow };
     private readonly IRecoveryStore _store;
     private readonly ILocalDataProtector _protector;
     private readonly TimeProvider _clock;
