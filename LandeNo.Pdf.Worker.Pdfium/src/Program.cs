@@ -224,7 +224,7 @@ internal sealed class PdfiumWorker : IWorkerRequestHandler, IAsyncDisposable
     private object Search(SearchPayload request)
     {
         // The length cap bounds the cost of each IndexOf on a page.
-        if (string.IsNullOrEmpty(request.Text) || request.Text.Length > 4096)
+        if (string.IsNullOrEmpty(request.Text) || request.Text.Length > WorkerProtocol.MaxSearchCharacters)
         {
             throw new ProtocolValidationException(WorkerErrorCode.MalformedEnvelope, "Search text is invalid.");
         }
