@@ -160,7 +160,7 @@ internal sealed class PdfiumWorker : IWorkerRequestHandler, IAsyncDisposable
                 PdfiumNative.FPDF_RenderPageBitmap(pdfiumBitmap, page, 0, 0, request.Bitmap.Width, request.Bitmap.Height, 0, 17);
                 // Pixels are rewritten in place after rendering, so the result is reported as
                 // BGRA32 whatever order PDFium wrote.
-                PdfiumPixelNormalizer.RgbaToBgra((byte*)basePointer + accessor.PointerOffset, request.Bitmap.Width, request.Bitmap.Height, request.Bitmap.Stride);
+                PdfiumPixelNormalizer.RgbaToBgra(basePointer + accessor.PointerOffset, request.Bitmap.Width, request.Bitmap.Height, request.Bitmap.Stride);
             }
             finally
             {
