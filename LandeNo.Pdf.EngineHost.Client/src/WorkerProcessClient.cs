@@ -37,7 +37,7 @@ public sealed class WorkerProcessClient : IAsyncDisposable
     /// <summary>
     /// Bounds each JSON line in both directions: 4 * 1024 * 1024 = 4,194,304 UTF-8 bytes.
     /// </summary>
-    private const int MaximumLineBytes = 4 * 1024 * 1024;
+    private const int MaximumLineBytes = WorkerProtocol.MaxControlLineBytes;
 
     /// <summary>
     /// Serialises start and abort. Writes use a separate gate, so a slow write never blocks a
