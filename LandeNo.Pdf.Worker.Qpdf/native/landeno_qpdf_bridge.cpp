@@ -1,4 +1,4 @@
-// Native bridge between the qpdf worker (024 Program.cs, QpdfNative) and Debian's libqpdf.
+// Native bridge between the qpdf worker (src/Program.cs, QpdfNative) and Debian's libqpdf.
 // Every entry point takes UTF-8 paths and passwords as pointer plus length, fills the 12-byte
 // QpdfResult and returns a status: 0 success, 1 bad arguments, 2 password required or incorrect,
 // 3 PDF structure rejected, 4 input/output failure, 5 any other qpdf failure.
