@@ -22,7 +22,7 @@ internal static class Program
             var line = Console.In.ReadLine();
             // Requests over 1,048,576 characters, or no input at all, are refused with exit code
             // 64 before parsing.
-            if (line is null || line.Length > 1_048_576)
+            if (line is null || line.Length > OfficeProtocol.MaxJsonCharacters)
                 return 64;
             request = JsonSerializer.Deserialize<WorkerConversionRequest>(line, JsonOptions);
             if (request is null || !Validate(request))
@@ -129,12 +129,12 @@ internal static class Program
     {
         return request.ProtocolVersion == WorkerEvent.CurrentProtocolVersion
             && request.RequestId != Guid.Empty
-            && request.InputPath.Length is > 0 and <= 32_767
-            && request.StagingPath.Length is > 0 and <= 32_767
+            && request.InputPath.Length is > 0 and <= OfficeProtocol.MaxPathCharacters
+            && request.StagingPath.Length is > 0 and <= OfficeProtocol.MaxPathCharacters
             && Path.IsPathFullyQualified(request.InputPath)
             && Path.IsPathFullyQualified(request.StagingPath)
             && File.Exists(request.InputPath)
-            && (request.Password is null || request.Password.Length <= 1_024)
+            && (request.Password is null || request.Password.Length <= OfficeProtocol.MaxPasswordCharacters)
             && request.PreexistingOfficeProcessIds.Length <= 512
             && Enum.IsDefined(request.Family);
     }
