@@ -70,7 +70,7 @@ public sealed class OfficeNativeProvider
             // Office PIDs that already exist are captured before the worker starts, so cleanup
             // never kills an Office process the user already had open.
             var worker = await RunWorkerAsync(new WorkerConversionRequest(
-                1, Guid.NewGuid(), request.Family,
+                OfficeProtocol.Version, Guid.NewGuid(), request.Family,
                 source, staging, request.Password, SnapshotOfficePids(request.Family)), request.Timeout,
                 cancellationToken).ConfigureAwait(false);
             officePid = worker.OwnedOfficeProcessId;
@@ -225,12 +225,12 @@ public sealed class OfficeNativeProvider
                     return new WorkerRunResult(false, "WORKER_PROTOCOL_FAILURE", "Office 转换失败。", ownedPid, false, peak);
                 // Lines over 1 MiB are rejected before parsing so that oversized worker output is
                 // never deserialized.
-                if (line.Length > 1024 * 1024) throw new InvalidDataException();
+                if (line.Length > OfficeProtocol.MaxJsonCharacters) throw new InvalidDataException();
                 value = JsonSerializer.Deserialize<WorkerEvent>(line, JsonOptions)
                         ?? throw new InvalidDataException();
                 // Events with another protocol version or request ID count as a protocol failure,
                 // which kills the worker.
-                if (value.ProtocolVersion != 1 || value.RequestId != request.RequestId)
+                if (value.ProtocolVersion != OfficeProtocol.Version || value.RequestId != request.RequestId)
                     throw new InvalidDataException();
                 if (value.Event == "ownership")
                 {
@@ -284,7 +284,7 @@ public sealed class OfficeNativeProvider
             message = "转换时限无效。";
             return false;
         }
-        if (request.Password is { Length: > 1024 })
+        if (request.Password is { Length: > OfficeProtocol.MaxPasswordCharacters })
         {
             code = "INVALID_PASSWORD";
             message = "密码过长。";
@@ -301,7 +301,7 @@ public sealed class OfficeNativeProvider
             message = "所选路径无效。";
             return false;
         }
-        if (source.Length > 32767 || target.Length > 32767)
+        if (source.Length > OfficeProtocol.MaxPathCharacters || target.Length > OfficeProtocol.MaxPathCharacters)
         {
             code = "PATH_TOO_LONG";
             message = "所选路径过长。";
