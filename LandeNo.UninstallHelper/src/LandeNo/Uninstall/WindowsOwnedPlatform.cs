@@ -62,8 +62,8 @@ public sealed class WindowsOwnedPlatform : IOwnedPlatform, IIdentityEvidence
     Stage("IDENTITY_INSTALL_ROOT", () => { foreach(var p in new[]{c.InstallRoot,c.DataRoot,c.DesktopLink,c.StartLink,c.LogRoot}) SafePath(p); });
     Stage("IDENTITY_PRODUCT_MARKER", () => { if (File.ReadAllText(Path.Combine(c.InstallRoot,"player-install.id"))!=c.ProductId) throw new InvalidDataException("MARKER"); });
     Stage("IDENTITY_REGISTRATION_BINDING", () => {
-      using var u=User(); using var p=u.OpenSubKey(c.ProductKey); using var a=u.OpenSubKey(c.ArpKey);
-      if (!string.Equals(p?.GetValue("InstallDir") as string,c.InstallRoot,StringComparison.OrdinalIgnoreCase) || !string.Equals(a?.GetValue("UninstallString") as string,$"\"{c.InstallRoot}\\Uninstall.exe\"",StringComparison.OrdinalIgnoreCase) || a?.GetValue("DisplayName") as string!="LandeNo Player" || a?.GetValue("Publisher") as string!="LandeNo") throw new InvalidDataException("REGISTRATION_BINDING");
+      using var u=User(); using var product=u.OpenSubKey(c.ProductKey); using var arp=u.OpenSubKey(c.ArpKey);
+      if (!string.Equals(product?.GetValue("InstallDir") as string,c.InstallRoot,StringComparison.OrdinalIgnoreCase) || !string.Equals(arp?.GetValue("UninstallString") as string,$"\"{c.InstallRoot}\\Uninstall.exe\"",StringComparison.OrdinalIgnoreCase) || arp?.GetValue("DisplayName") as string!="LandeNo Player" || arp?.GetValue("Publisher") as string!="LandeNo") throw new InvalidDataException("REGISTRATION_BINDING");
     });
     var json="";
     Stage("IDENTITY_MANIFEST_PARSE", () => {
