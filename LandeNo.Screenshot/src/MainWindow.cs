@@ -156,7 +156,7 @@ internal sealed class MainWindow : Window
 
     private void OpenSettings()
     {
-        ComboBox Choice(string current, params string[] values) { var box = new ComboBox { ItemsSource = values, SelectedItem = current }; return box; }
+        ComboBox Choice(string current, params string[] values) => new ComboBox { ItemsSource = values, SelectedItem = current };
         var language = Choice(preferences.Language, "zh-CN", "en");
         var theme = Choice(preferences.Theme, "light", "dark");
         var format = Choice(preferences.Format, "png", "jpg");
