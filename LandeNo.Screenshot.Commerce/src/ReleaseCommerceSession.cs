@@ -16,10 +16,10 @@ public sealed class ReleaseCommerceSession : ICommerceSession, IDisposable, IMar
     private ReleaseCommerceSession(Release.ReleaseSession session) => this.session = session;
     public void SelectMarket(string market)
     {
-        var market2 = market switch { "CN" => PurchaseMarket.Cn, "OVERSEAS" => PurchaseMarket.Overseas, _ => throw new InvalidDataException("INVALID_MARKET") };
+        var purchaseMarket = market switch { "CN" => PurchaseMarket.Cn, "OVERSEAS" => PurchaseMarket.Overseas, _ => throw new InvalidDataException("INVALID_MARKET") };
         // The new session is opened before the choice is saved, so a failed save disposes only the
         // new one and keeps the old one in use.
-        var next = Release.ReleaseSession.Open(market2);
+        var next = Release.ReleaseSession.Open(purchaseMarket);
         try { Release.MarketSelection.Save(MarketPath, market); }
         catch { next.Dispose(); throw; }
         // Swap first, then dispose, so the field never holds a disposed session.
