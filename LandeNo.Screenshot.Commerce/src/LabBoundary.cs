@@ -10,10 +10,10 @@ public static class LabBoundary
     {
         // Host is compared literally, so "localhost" fails; any port passes, but the path must be
         // exactly "/".
-        if (!Uri.TryCreate(value, UriKind.Absolute, out var u) || u.Scheme != "http" || u.Host != "127.0.0.1" || u.AbsolutePath != "/" ||
-            u.UserInfo.Length != 0 || u.Query.Length != 0 || u.Fragment.Length != 0)
+        if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || uri.Scheme != "http" || uri.Host != "127.0.0.1" || uri.AbsolutePath != "/" ||
+            uri.UserInfo.Length != 0 || uri.Query.Length != 0 || uri.Fragment.Length != 0)
             throw new InvalidDataException("商业验收服务必须使用本机 127.0.0.1 根地址。");
-        return u;
+        return uri;
     }
     /// <summary>
     /// With redirects and proxy off, requests stay on the checked loopback address.
