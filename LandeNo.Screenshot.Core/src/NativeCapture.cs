@@ -40,9 +40,9 @@ public static class NativeCapture
     public static PixelRect DesktopBounds()
     {
         var monitors = Monitors();
-        var min = monitors.Min(r => r.X);
+        var left = monitors.Min(r => r.X);
         var top = monitors.Min(r => r.Y);
-        return new(min, top, monitors.Max(r => r.Right) - min, monitors.Max(r => r.Bottom) - top);
+        return new(left, top, monitors.Max(r => r.Right) - left, monitors.Max(r => r.Bottom) - top);
     }
 
     public static IReadOnlyList<VisibleWindow> Windows(nint excluded = 0)
