@@ -22,11 +22,11 @@ public static class NativeCapture
     public static IReadOnlyList<PixelRect> Monitors()
     {
         var result = new List<PixelRect>();
-        if (!EnumDisplayMonitors(0, 0, (m, _, ref _, _) =>
+        if (!EnumDisplayMonitors(0, 0, (monitor, _, ref _, _) =>
         {
             // GetMonitorInfo requires the size field to be set first.
             var info = new MONITORINFO { Size = Marshal.SizeOf<MONITORINFO>() };
-            if (GetMonitorInfo(m, ref info)) result.Add(info.Monitor.Pixels);
+            if (GetMonitorInfo(monitor, ref info)) result.Add(info.Monitor.Pixels);
             return true;
         }, 0) || result.Count == 0)
             throw new InvalidOperationException("没有可用的显示器。");
