@@ -49,17 +49,17 @@ public static class NativeCapture
     {
         var result = new List<VisibleWindow>();
         var desktop = DesktopBounds();
-        EnumWindows((h, _) =>
+        EnumWindows((hwnd, _) =>
         {
-            if (h == excluded || !IsWindowVisible(h) || IsIconic(h)) return true;
+            if (hwnd == excluded || !IsWindowVisible(hwnd) || IsIconic(hwnd)) return true;
             // Skips the window when this DWM attribute reads as nonzero; a failed read keeps it.
-            if (DwmGetInt(h, 14, out var cloaked, 4) == 0 && cloaked != 0) return true;
+            if (DwmGetInt(hwnd, 14, out var cloaked, 4) == 0 && cloaked != 0) return true;
             // Prefers the DWM rectangle, falls back to GetWindowRect, and skips the window only if
             // both fail.
-            if (DwmGetWindowAttribute(h, 9, out var rect, Marshal.SizeOf<RECT>()) != 0 && !GetWindowRect(h, out rect)) return true;
+            if (DwmGetWindowAttribute(hwnd, 9, out var rect, Marshal.SizeOf<RECT>()) != 0 && !GetWindowRect(hwnd, out rect)) return true;
             var bounds = rect.Pixels.Intersect(desktop);
             // Windows clipped to one pixel or less in either direction are dropped.
-            if (bounds.Width > 1 && bounds.Height > 1) result.Add(new(h, bounds));
+            if (bounds.Width > 1 && bounds.Height > 1) result.Add(new(hwnd, bounds));
             return true;
         }, 0);
         return result;
