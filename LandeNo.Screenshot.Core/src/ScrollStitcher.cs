@@ -39,13 +39,13 @@ public sealed class ScrollStitcher : IDisposable
         // bottom 30 allows 4 to 370.
         var minOverlap = Math.Max(40, height / 4); var windowHeight = height - top - bottom;
         foreach (var (signature, y) in current)
-            if (before.TryGetValue(signature, out var old)) { var scroll = old - y; if (scroll >= 4 && scroll <= windowHeight - minOverlap) { var d = candidates.GetValueOrDefault(scroll, (Votes: 0, Min: y, Max: y)); candidates[scroll] = (d.Votes + 1, Math.Min(d.Min, y), Math.Max(d.Max, y)); } }
+            if (before.TryGetValue(signature, out var old)) { var scroll = old - y; if (scroll >= 4 && scroll <= windowHeight - minOverlap) { var candidate = candidates.GetValueOrDefault(scroll, (Votes: 0, Min: y, Max: y)); candidates[scroll] = (candidate.Votes + 1, Math.Min(candidate.Min, y), Math.Max(candidate.Max, y)); } }
         int selected = 0;
-        foreach (var (scroll, d) in candidates.OrderByDescending(item => item.Value.Votes).Take(12))
+        foreach (var (scroll, candidate) in candidates.OrderByDescending(item => item.Value.Votes).Take(12))
         {
             // A candidate needs 6 votes spread over 16 rows, then 96% of overlapping rows must
             // match byte for byte; two passing offsets are ambiguous.
-            if (d.Votes < 6 || d.Max - d.Min < 16) continue; var visibleTail = height - bottom - scroll; int matches = 0;
+            if (candidate.Votes < 6 || candidate.Max - candidate.Min < 16) continue; var visibleTail = height - bottom - scroll; int matches = 0;
             for (int y = top; y < visibleTail; y++) if (rows[y] == previousRows[y + scroll] && pixels.AsSpan(y * stride, stride).SequenceEqual(previous.AsSpan((y + scroll) * stride, stride))) matches++;
             if (matches * 100 >= (visibleTail - top) * 96) { if (selected != 0) return StitchOutcome.NoReliableOverlap; selected = scroll; }
         }
