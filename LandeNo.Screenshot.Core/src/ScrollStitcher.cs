@@ -92,13 +92,13 @@ public sealed class ScrollStitcher : IDisposable
         return result;
     }
 
-    private int Stationary(ulong[] a, ulong[] b, bool reverse)
+    private int Stationary(ulong[] earlier, ulong[] later, bool reverse)
     {
         var limit = Math.Min(112, height / 5); int offset = 0; HashSet<ulong> unique = [];
         for (; offset < limit; offset++)
         {
             int y = reverse ? height - offset - 1 : offset;
-            if (a[y] != b[y]) break; unique.Add(a[y]);
+            if (earlier[y] != later[y]) break; unique.Add(earlier[y]);
         }
         // A band with fewer than 4 distinct rows counts as no fixed area.
         return unique.Count < 4 ? 0 : offset;
