@@ -8,7 +8,7 @@ public readonly record struct PixelRect(int X,int Y,int Width,int Height){
   /// <summary>
   /// Disjoint rectangles give zero width or height, never negative.
   /// </summary>
-  public PixelRect Intersect(PixelRect b){var x=Math.Max(X,b.X);var y=Math.Max(Y,b.Y);return new(x,y,Math.Max(0,Math.Min(Right,b.Right)-x),Math.Max(0,Math.Min(Bottom,b.Bottom)-y));}
+  public PixelRect Intersect(PixelRect other){var x=Math.Max(X,other.X);var y=Math.Max(Y,other.Y);return new(x,y,Math.Max(0,Math.Min(Right,other.Right)-x),Math.Max(0,Math.Min(Bottom,other.Bottom)-y));}
   /// <summary>
   /// (5,8) and (2,3) give X 2, Y 3, width 3, height 5.
   /// </summary>
