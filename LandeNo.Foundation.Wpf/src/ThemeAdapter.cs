@@ -20,9 +20,9 @@ public static class ThemeAdapter
         {
             // In high contrast each token is overwritten with a system brush after loading, so the
             // XAML palette's colours for these keys are replaced.
-            foreach(var d in new[]{"background","surface","disabled_surface","hover","pressed"}) palette["RO." + d] = SystemColors.WindowBrush;
-            foreach(var d in new[]{"text","muted","disabled_text","success","warning","error","info","border"}) palette["RO."+d]=SystemColors.WindowTextBrush;
-            foreach(var d in new[]{"accent","selected","focus"}) palette["RO."+d]=SystemColors.HighlightBrush;
+            foreach(var token in new[]{"background","surface","disabled_surface","hover","pressed"}) palette["RO." + token] = SystemColors.WindowBrush;
+            foreach(var token in new[]{"text","muted","disabled_text","success","warning","error","info","border"}) palette["RO."+token]=SystemColors.WindowTextBrush;
+            foreach(var token in new[]{"accent","selected","focus"}) palette["RO."+token]=SystemColors.HighlightBrush;
             palette["RO.on_accent"]=palette["RO.on_selected"]=SystemColors.HighlightTextBrush;
         }
         controls = new() { Source = new Uri("/LandeNo.Foundation.Wpf;component/Themes/controls.xaml", UriKind.Relative) };
