@@ -19,7 +19,7 @@ public void ClearImageSelection(){SelectedImageId=null;InvalidateVisual();}
 /// Handles stay 8 screen units wide at any zoom: if the window scales the surface by 2, this
 /// returns 4 document units. The lower bound avoids dividing by zero.
 /// </summary>
-double HandleSize{get{var window=Window.GetWindow(this);if(window==null)return 8;var t=TransformToAncestor(window);return 8/Math.Max(.001,(t.Transform(new Point(1,0))-t.Transform(new Point())).Length);}}
+double HandleSize{get{var window=Window.GetWindow(this);if(window==null)return 8;var transform=TransformToAncestor(window);return 8/Math.Max(.001,(transform.Transform(new Point(1,0))-transform.Transform(new Point())).Length);}}
 Point RotateHandle(ImagePlacement image)=>image.Matrix.Transform(new Point(0,-image.Height/2-HandleSize*3));
 /// <summary>
 /// The rotate handle wins over corners. With no handle hit, the last matching image in Images is
