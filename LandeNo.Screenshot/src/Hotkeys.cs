@@ -41,11 +41,11 @@ public sealed class Hotkeys:IDisposable
         foreach(var id in registered)UnregisterHotKey(source.Handle,id);
         registered.Clear();
     }
-    nint Hook(nint hwnd,int message,nint w,nint l,ref bool handled)
+    nint Hook(nint hwnd,int message,nint wParam,nint lParam,ref bool handled)
     {
         const int HotKey=0x0312;
         // The action gets 0 to 3: region, window, scrolling, multi-region.
-        if(message==HotKey&&registered.Contains((int)w)){handled=true;action((int)w-410);}
+        if(message==HotKey&&registered.Contains((int)wParam)){handled=true;action((int)wParam-410);}
         return 0;
     }
     public void Dispose(){Disable();source.RemoveHook(Hook);}
