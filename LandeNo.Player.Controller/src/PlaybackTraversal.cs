@@ -55,8 +55,7 @@ public sealed class PlaybackTraversal{
   // RepeatOne replays only when a track ends on its own; explicit next/previous still moves.
   if(naturalEnd&&Mode==PlaybackMode.RepeatOne)return queue.Current;
   if(Mode!=PlaybackMode.Shuffle){
-   var next=queue.Adjacent(direction)??(Mode==PlaybackMode.RepeatQueue?queue.Items[direction>0?0:queue.Items.Count-1]:null);
-   return next;
+   return queue.Adjacent(direction)??(Mode==PlaybackMode.RepeatQueue?queue.Items[direction>0?0:queue.Items.Count-1]:null);
   }
   if(direction<0){
    if(cursor<=0)return null;
