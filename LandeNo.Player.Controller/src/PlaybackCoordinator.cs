@@ -16,7 +16,7 @@ public sealed class PlaybackCoordinator : IAsyncDisposable
   /// action is not rethrown; it becomes a Faulted snapshot, and Changed fires either way.
   /// </summary>
   private async Task Run(Func<Task> action){ if(closing)return; if(!await commands.WaitAsync(TimeSpan.FromSeconds(5))) throw new TimeoutException("Audio command queue is busy."); try{ if(!closing)await action(); }catch(Exception e){ Snapshot=new("Faulted",null,0,0,e.Message,null,null,null); }finally{ commands.Release(); Changed?.Invoke(); } }
-  private async Task Apply(Command c){ Snapshot=await worker.Send(c); }
+  private async Task Apply(Command command){ Snapshot=await worker.Send(command); }
   /// <summary>
   /// Restore only works on an empty queue. If the saved current entry fails to load, it tries the
   /// first other entry without playing it; if that also fails, it unloads, deselects and reports
@@ -50,7 +50,7 @@ public sealed class PlaybackCoordinator : IAsyncDisposable
   /// Moving a selection before one of its own members does nothing. A missing or absent anchor
   /// appends the moved entries at the end, and they keep their queue order.
   /// </summary>
-  public Task Reorder(IEnumerable<Guid> selection,Guid?before)=>Run(()=>{var ids=selection.ToHashSet();var moved=Queue.Items.Where(x=>ids.Contains(x.Id)).ToArray();if(moved.Length==0||before is Guid anchor&&ids.Contains(anchor))return Task.CompletedTask;Queue.Items.RemoveAll(x=>ids.Contains(x.Id));var index=before is Guid anchor2?Queue.Items.FindIndex(x=>x.Id==anchor2):-1;Queue.Items.InsertRange(index<0?Queue.Items.Count:index,moved);traversal.Synchronize(Queue);return Task.CompletedTask;});
+  public Task Reorder(IEnumerable<Guid> selection,Guid?before)=>Run(()=>{var ids=selection.ToHashSet();var moved=Queue.Items.Where(x=>ids.Contains(x.Id)).ToArray();if(moved.Length==0||before is Guid anchor&&ids.Contains(anchor))return Task.CompletedTask;Queue.Items.RemoveAll(x=>ids.Contains(x.Id));var index=before is Guid beforeId?Queue.Items.FindIndex(x=>x.Id==beforeId):-1;Queue.Items.InsertRange(index<0?Queue.Items.Count:index,moved);traversal.Synchronize(Queue);return Task.CompletedTask;});
   public Task Clear()=>Run(async()=>{ if(Queue.Current is not null)await Apply(new("Unload",null,0)); foreach(var e in Queue.Items.ToArray())Queue.Remove(e.Id); Snapshot=new("Empty",null,0,0,null,null,null,null);traversal.Reset(Queue); });
   public Task Suspend()=>Run(async()=>{ if(Snapshot.State=="Playing")await Apply(new("Pause",null,0)); });
   /// <summary>
