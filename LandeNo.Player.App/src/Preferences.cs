@@ -64,7 +64,7 @@ public sealed record AudioSession(QueueEntry[] Queue, Guid? CurrentId, double Vo
                 }
                 catch (JsonException) { skipped++; }
             }
-            var normalized = QueueContract.Normalize(decoded, out var overflow);
+            var normalized = QueueContract.Normalize(decoded, out var rejected);
             // Results are cached per path, ignoring case, so duplicate entries are probed only
             // once. A file that cannot be opened drops every entry that points to it.
             var accessibility = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
@@ -80,7 +80,7 @@ public sealed record AudioSession(QueueEntry[] Queue, Guid? CurrentId, double Vo
                     catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException) { accessible = false; }
                     accessibility[entry.Path] = accessible;
                 }
-                if (accessible) runnable.Add(entry); else overflow++;
+                if (accessible) runnable.Add(entry); else rejected++;
             }
             normalized = runnable.ToArray();
             // The saved current track is kept only if it survived decoding, normalizing and
@@ -101,7 +101,7 @@ public sealed record AudioSession(QueueEntry[] Queue, Guid? CurrentId, double Vo
             var muted = root.TryGetProperty(nameof(Muted), out var mutedElement) && mutedElement.ValueKind == JsonValueKind.True;
             // Skipped is the sum of entries that failed to decode, were dropped by Normalize, and
             // pointed at unopenable files.
-            return new AudioSession(normalized, currentId, volume, muted) { Skipped = skipped + overflow };
+            return new AudioSession(normalized, currentId, volume, muted) { Skipped = skipped + rejected };
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or ArgumentException or InvalidOperationException)
         {
