@@ -232,7 +232,7 @@ public sealed class AudioVisuals : FrameworkElement
         InvalidateVisual();
     }
 
-    private Brush B(string key) => (Brush)FindResource("P." + key);
+    private Brush ThemeBrush(string key) => (Brush)FindResource("P." + key);
 
     protected override void OnRender(DrawingContext d)
     {
@@ -243,12 +243,12 @@ public sealed class AudioVisuals : FrameworkElement
         // size.
         if (width < 400 || height < 120) return;
 
-        var text = B("text");
-        var muted = B("muted");
-        var border = B("border");
-        var orange = B("brandOrange");
+        var text = ThemeBrush("text");
+        var muted = ThemeBrush("muted");
+        var border = ThemeBrush("border");
+        var orange = ThemeBrush("brandOrange");
         var pen = new Pen(border, 1);
-        d.DrawRoundedRectangle(B("surface"), pen, new Rect(.5, .5, width - 1, height - 1), 8, 8);
+        d.DrawRoundedRectangle(ThemeBrush("surface"), pen, new Rect(.5, .5, width - 1, height - 1), 8, 8);
 
         var dbWidth = 56.0;
         var divider = width / 2;
@@ -261,7 +261,7 @@ public sealed class AudioVisuals : FrameworkElement
             var barTop = top + 21;
             var barBottom = height - 20;
             var level = side == 0 ? motion.LeftBar : motion.RightBar;
-            d.DrawRoundedRectangle(B("background"), null, new Rect(x, barTop, 9, barBottom - barTop), 3, 3);
+            d.DrawRoundedRectangle(ThemeBrush("background"), null, new Rect(x, barTop, 9, barBottom - barTop), 3, 3);
             if (level > 0.0001)
                 d.DrawRoundedRectangle(orange, null, new Rect(x, barBottom - (barBottom - barTop) * level, 9, (barBottom - barTop) * level), 3, 3);
             Label(side == 0 ? "L" : "R", x + 4.5, height - 18, 12, center: true);
@@ -274,7 +274,7 @@ public sealed class AudioVisuals : FrameworkElement
         {
             var cx = divider + (side == 0 ? -72 : 72);
             var cy = top - 17;
-            Point P(double value, double r)
+            Point DialPoint(double value, double r)
             {
                 // Maps 0..1 onto -156°..-24°, a 132° sweep. A value of 0.5 gives -90°, which
                 // points straight up because the y axis grows downward.
@@ -288,8 +288,8 @@ public sealed class AudioVisuals : FrameworkElement
             var arc = new StreamGeometry();
             using (var g = arc.Open())
             {
-                g.BeginFigure(P(0, r), false, false);
-                g.ArcTo(P(1, r), new(r, r), 0, false, SweepDirection.Clockwise, true, false);
+                g.BeginFigure(DialPoint(0, r), false, false);
+                g.ArcTo(DialPoint(1, r), new(r, r), 0, false, SweepDirection.Clockwise, true, false);
             }
             arc.Freeze();
             d.DrawGeometry(null, pen, arc);
@@ -299,22 +299,22 @@ public sealed class AudioVisuals : FrameworkElement
                 var value = (tick + 60) / 60.0;
                 // Major ticks, which also get labels, are -60, -40, -20, -10 and 0.
                 var major = tick % 20 == 0 || tick == -10;
-                d.DrawLine(new(major ? text : muted, major ? 1.2 : .8), P(value, r - 7), P(value, r));
+                d.DrawLine(new(major ? text : muted, major ? 1.2 : .8), DialPoint(value, r - 7), DialPoint(value, r));
                 if (major)
                 {
-                    var tp = P(value, r + 10);
+                    var tp = DialPoint(value, r + 10);
                     Label(tick == 0 ? "0" : tick.ToString(System.Globalization.CultureInfo.InvariantCulture), tp.X, tp.Y - 5, 9, center: true, brush: tick == 0 ? text : muted, technical: true);
                 }
             }
             var needle = side == 0 ? motion.LeftNeedle : motion.RightNeedle;
-            var end = P(needle, r - 4);
-            d.DrawLine(new(orange, 1.5), new(cx, cy), P(needle, r - 10));
+            var end = DialPoint(needle, r - 4);
+            d.DrawLine(new(orange, 1.5), new(cx, cy), DialPoint(needle, r - 10));
             var head = new StreamGeometry();
             using (var g = head.Open())
             {
-                g.BeginFigure(new(P(needle, r - 10).X - 1, P(needle, r - 10).Y), true, true);
+                g.BeginFigure(new(DialPoint(needle, r - 10).X - 1, DialPoint(needle, r - 10).Y), true, true);
                 g.LineTo(end, true, false);
-                g.LineTo(new(P(needle, r - 10).X + 1, P(needle, r - 10).Y), true, false);
+                g.LineTo(new(DialPoint(needle, r - 10).X + 1, DialPoint(needle, r - 10).Y), true, false);
             }
             head.Freeze();
             d.DrawGeometry(orange, null, head);
