@@ -282,9 +282,9 @@ public sealed class AudioVisuals : FrameworkElement
                 return new(cx + Math.Cos(angle) * r, cy + Math.Sin(angle) * r);
             }
             var r = Math.Min(top * .5, 44);
-            var label = side == 0 ? 30.0 : width - 30;
-            Label(side == 0 ? "L" : "R", label, top / 2 - 19, 15, center: true, brush: orange);
-            Label(Localization.T(side == 0 ? "LeftChannel" : "RightChannel"), label, top / 2 + 2, 10, center: true, brush: text);
+            var labelX = side == 0 ? 30.0 : width - 30;
+            Label(side == 0 ? "L" : "R", labelX, top / 2 - 19, 15, center: true, brush: orange);
+            Label(Localization.T(side == 0 ? "LeftChannel" : "RightChannel"), labelX, top / 2 + 2, 10, center: true, brush: text);
             var arc = new StreamGeometry();
             using (var g = arc.Open())
             {
@@ -302,8 +302,8 @@ public sealed class AudioVisuals : FrameworkElement
                 d.DrawLine(new(major ? text : muted, major ? 1.2 : .8), DialPoint(value, r - 7), DialPoint(value, r));
                 if (major)
                 {
-                    var tp = DialPoint(value, r + 10);
-                    Label(tick == 0 ? "0" : tick.ToString(System.Globalization.CultureInfo.InvariantCulture), tp.X, tp.Y - 5, 9, center: true, brush: tick == 0 ? text : muted, technical: true);
+                    var labelPoint = DialPoint(value, r + 10);
+                    Label(tick == 0 ? "0" : tick.ToString(System.Globalization.CultureInfo.InvariantCulture), labelPoint.X, labelPoint.Y - 5, 9, center: true, brush: tick == 0 ? text : muted, technical: true);
                 }
             }
             var needle = side == 0 ? motion.LeftNeedle : motion.RightNeedle;
