@@ -152,7 +152,7 @@ public sealed class CompactWindow : Window
         surface.SetResourceReference(Border.BorderBrushProperty, "P.border"); Content = surface;
         surface.Child = layout;
         // The brand mascot remains a recognizable app cover in compact mode.
-        var cover = new Rectangle { Width = 37, Height = 40, Fill = ((ImageBrush)session.BrandMascot.Fill).Clone(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+        var cover = new Rectangle { Width = 37, Height = 40, Fill = session.BrandMascot.Fill.Clone(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
         RenderOptions.SetBitmapScalingMode(cover, BitmapScalingMode.HighQuality);
         layout.Children.Add(cover);
         title.SetResourceReference(TextBlock.FontSizeProperty, "type.heading"); artist.SetResourceReference(TextBlock.FontSizeProperty, "type.metadata"); artist.SetResourceReference(TextBlock.ForegroundProperty, "P.muted");

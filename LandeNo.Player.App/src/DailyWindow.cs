@@ -16,7 +16,7 @@ public sealed class DailyWindow : Window{
   var header=new DockPanel{Margin=new Thickness(20,8,20,8)};Grid.SetRow(header,0);root.Children.Add(header);var buttonsPanel=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right};DockPanel.SetDock(buttonsPanel,Dock.Right);header.Children.Add(buttonsPanel);
   // The mascot fill is cloned so this rectangle does not share the brush instance with the
   // session's own element.
-  var brand=new Rectangle{Width=32,Height=35,Margin=new Thickness(0,0,12,0),Fill=(ImageBrush)session.BrandMascot.Fill.Clone()};RenderOptions.SetBitmapScalingMode(brand,WinMedia.BitmapScalingMode.HighQuality);buttonsPanel.Children.Add(brand);
+  var brand=new Rectangle{Width=32,Height=35,Margin=new Thickness(0,0,12,0),Fill=session.BrandMascot.Fill.Clone()};RenderOptions.SetBitmapScalingMode(brand,WinMedia.BitmapScalingMode.HighQuality);buttonsPanel.Children.Add(brand);
   HeaderButton(buttonsPanel,"Open","M1,4 L6,4 8,6 17,6 17,16 1,16 Z",session.DailyOpen);var display=new Button{Content=ModeVisuals.Entry(true),Style=(Style)FindResource("MediaButton")};Id(display,"DailyDisplayMode");display.Click+=(_,_)=>session.ShowDisplayMenu(display);buttonsPanel.Children.Add(display);buttons["DisplayMode"]=display;HeaderButton(buttonsPanel,"Settings","M3,4 L17,4 M3,10 L17,10 M3,16 L17,16 M7,1 L7,7 M13,7 L13,13 M7,13 L7,19",session.DailySettings);
   var brandText=Text("DailyBrand","section");brandText.Text="LandeNo Player";brandText.FontWeight=FontWeights.Bold;brandText.SetResourceReference(TextBlock.ForegroundProperty,"P.brandOrange");brandText.VerticalAlignment=VerticalAlignment.Center;header.Children.Add(brandText);
   // The 24-wide middle column is a gap. The left column holds the player and the right column
@@ -48,7 +48,7 @@ public sealed class DailyWindow : Window{
  /// The three rings are centered on a 256 canvas: a 180 ring has its left edge at (256-180)/2 = 38.
  /// The Viewbox scales the canvas to the cover size.
  /// </summary>
- static FrameworkElement Placeholder(){var canvas=new Canvas{Width=256,Height=256};foreach(var d in new[]{180d,140d,36d}){var e=new WinShapes.Ellipse{Width=d,Height=d,StrokeThickness=d==36?3:1.5,Opacity=d==36?1:.35};e.SetResourceReference(WinShapes.Shape.StrokeProperty,"P.brandOrange");Canvas.SetLeft(e,(256-d)/2);Canvas.SetTop(e,(256-d)/2);canvas.Children.Add(e);}var box=new Viewbox{Child=canvas,Stretch=Stretch.Uniform};return box;}
+ static FrameworkElement Placeholder(){var canvas=new Canvas{Width=256,Height=256};foreach(var d in new[]{180d,140d,36d}){var e=new WinShapes.Ellipse{Width=d,Height=d,StrokeThickness=d==36?3:1.5,Opacity=d==36?1:.35};e.SetResourceReference(WinShapes.Shape.StrokeProperty,"P.brandOrange");Canvas.SetLeft(e,(256-d)/2);Canvas.SetTop(e,(256-d)/2);canvas.Children.Add(e);}return new Viewbox{Child=canvas,Stretch=Stretch.Uniform};}
  /// <summary>
  /// Sets refreshing around the slider writes so their ValueChanged handlers skip seeking and volume
  /// calls while state is pushed in. The try/finally clears the flag even if a write throws, so
