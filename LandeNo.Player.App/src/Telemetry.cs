@@ -33,9 +33,9 @@ public sealed class ProductTelemetry : IAsyncDisposable
     {
         this.configuration = configuration;
         Directory.CreateDirectory(root);
-        var id = Path.Combine(root, "installation.id");
-        if (!File.Exists(id)) File.WriteAllText(id, Guid.NewGuid().ToString("N"));
-        InstallationId = File.ReadAllText(id).Trim();
+        var idFile = Path.Combine(root, "installation.id");
+        if (!File.Exists(idFile)) File.WriteAllText(idFile, Guid.NewGuid().ToString("N"));
+        InstallationId = File.ReadAllText(idFile).Trim();
         events = Path.Combine(root, "events.jsonl");
     }
 
