@@ -2368,9 +2368,9 @@ public sealed partial class MainShellWindow : Window
             }
 
             var offset = Math.Max(0, verticalOffsetOverride ?? _viewport.VerticalOffset);
-            // The window is asked with arguments 1 and 5. Its first entry is sent as the priority
-            // request.
-            var window = _layout.GetRenderWindow(offset, ViewportHeight, 1, 5);
+            // The window is asked with PreloadPages and MaximumRealizedPages. Its first entry is
+            // sent as the priority request.
+            var window = _layout.GetRenderWindow(offset, ViewportHeight, PreloadPages, MaximumRealizedPages);
             // When Begin returns true, a new generation has started, so the pending set is cleared
             // and every page in the window is requested again.
             if (_renderGeneration.Begin(window, _zoom.State))
@@ -2438,8 +2438,8 @@ public sealed partial class MainShellWindow : Window
                 _pageCount,
                 firstVisible,
                 visibleCount,
-                2,
-                12);
+                ThumbnailWindowPlanner.DefaultNeighborPages,
+                ThumbnailWindowPlanner.MaximumRequestedPages);
             var replacement = new HashSet<int>();
             foreach (var index in plan.Select(item => item.PageIndex))
             {
