@@ -432,7 +432,7 @@ public sealed partial class MainShellWindow : Window
 
     internal (int ButtonCount, bool DeleteEnabled, bool ExtractEnabled) GetPdfToolsStateForTest()
     {
-        var visibleButtons = ((Panel)_pdfToolsCommandGroup).Children.OfType<Button>()
+        var visibleButtons = _pdfToolsCommandGroup.Children.OfType<Button>()
             .Count(button => button.Visibility == Visibility.Visible);
         return (visibleButtons, _deletePagesButton.IsEnabled, _extractPagesButton.IsEnabled);
     }
