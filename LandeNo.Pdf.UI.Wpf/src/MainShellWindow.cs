@@ -1612,9 +1612,9 @@ public sealed partial class MainShellWindow : Window
             _thumbnailViewport = new ScrollViewer { Content = _thumbnailCanvas, Width = 216, Margin = new Thickness(0), HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, CanContentScroll = false, Background = _thumbnailCanvas.Background };
             _thumbnailViewport.ScrollChanged += (_, _) => { _thumbnailScrollDebounce.Stop(); _thumbnailScrollDebounce.Start(); };
             // Only the thumbnail window around the current page is refreshed after scrolling
-            // pauses for 80 ms. Passing satisfyExistingPage:false keeps this path from treating an
-            // already shown page as enough.
-            _thumbnailScrollDebounce.Tick += (_, _) => { _thumbnailScrollDebounce.Stop(); if (_thumbnailViewport.IsVisible) ShowThumbnailPage(_currentPageIndex, satisfyExistingPage:false); };
+            // pauses for 80 ms. Passing revealPage:false keeps this path from scrolling the list
+            // back to the current page.
+            _thumbnailScrollDebounce.Tick += (_, _) => { _thumbnailScrollDebounce.Stop(); if (_thumbnailViewport.IsVisible) ShowThumbnailPage(_currentPageIndex, revealPage:false); };
             _searchButton=NavButton("搜索");_searchPrevious=NavButton("上一结果");_searchNext=NavButton("下一结果");_searchClear=NavButton("清空");
             // The range check guards against SelectedIndex being -1 after the list is cleared, or
             // being out of step with _searchResultItems.
@@ -2762,10 +2762,10 @@ public sealed partial class MainShellWindow : Window
         }
 
         /// <summary>
-        /// Scrolls the thumbnail list to the page when it is out of view, unless satisfyExistingPage
+        /// Scrolls the thumbnail list to the page when it is out of view, unless revealPage
         /// is false, and requests the thumbnails around what is shown.
         /// </summary>
-        private void ShowThumbnailPage(int pageIndex, bool satisfyExistingPage = true)
+        private void ShowThumbnailPage(int pageIndex, bool revealPage = true)
         {
             if (_pageCount <= 0 || !_thumbnailViewport.IsLoaded)
             {
@@ -2774,7 +2774,7 @@ public sealed partial class MainShellWindow : Window
 
             var page = Math.Clamp(pageIndex, 0, _pageCount - 1);
             var top = page * ThumbnailItemHeight;
-            if (satisfyExistingPage && (top < _thumbnailViewport.VerticalOffset ||
+            if (revealPage && (top < _thumbnailViewport.VerticalOffset ||
                 top + ThumbnailItemHeight > _thumbnailViewport.VerticalOffset + _thumbnailViewport.ViewportHeight))
             {
                 _thumbnailViewport.ScrollToVerticalOffset(top);
