@@ -420,10 +420,10 @@ public sealed partial class App : System.Windows.Application
         }
         var target = dialog.FileName;
         var overwrite = File.Exists(target);
-        var workspace = Path.Combine(
+        var dataRoot = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "landeNo", "PDF Master");
         var service = new SafeSaveService(_qpdf, new EngineOutputValidationService(_qpdf, _pdfium), new WindowsAtomicFileCommitter(),
-            new FileSaveCommitJournal(Path.Combine(workspace, "SaveJournal", "commits.jsonl")));
+            new FileSaveCommitJournal(Path.Combine(dataRoot, "SaveJournal", "commits.jsonl")));
         _window.SetDocumentSaveBusy(true);
         try
         {

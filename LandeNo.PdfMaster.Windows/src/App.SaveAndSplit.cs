@@ -72,11 +72,11 @@ public sealed partial class App : System.Windows.Application
             part.Sequence,
             part.ZeroBasedPageIndices.Select(index => document.Current.Pages[index].Origin.SourcePageIndex).ToArray(),
             part.ZeroBasedPageIndices.Select(index => document.Current.Pages[index].Transform.ClockwiseQuarterTurns).ToArray())).ToArray();
-        var workspace = Path.Combine(
+        var dataRoot = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "landeNo", "PDF Master");
         var service = new PdfSplitBatchService(
             _qpdf, new EngineOutputValidationService(_qpdf, _pdfium), new WindowsAtomicFileCommitter(),
-            new FileSaveCommitJournal(Path.Combine(workspace, "SaveJournal", "commits.jsonl")));
+            new FileSaveCommitJournal(Path.Combine(dataRoot, "SaveJournal", "commits.jsonl")));
 
         var cancellation = new CancellationTokenSource();
         _window.SetStatus(T($"正在生成 {parts.Length} 个 PDF…",
@@ -225,9 +225,9 @@ public sealed partial class App : System.Windows.Application
         _window.SetDocumentSaveBusy(true);
         try
         {
-            var workspace = Path.Combine(
+            var dataRoot = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "landeNo", "PDF Master");
-            var journal = new FileSaveCommitJournal(Path.Combine(workspace, "SaveJournal", "commits.jsonl"));
+            var journal = new FileSaveCommitJournal(Path.Combine(dataRoot, "SaveJournal", "commits.jsonl"));
             var acceptanceValidator = new EngineOutputValidationService(_qpdf, _pdfium);
             var service = new SafeSaveService(_qpdf, acceptanceValidator, new WindowsAtomicFileCommitter(), journal);
             var sourcePath = source.Source.LocalPath;
