@@ -274,12 +274,12 @@ public sealed partial class App : System.Windows.Application
                     LogSaveState("SAVE_VIEWER_DETACHED_FOR_ATOMIC_REPLACE", id, session.Snapshot(), true);
                 }
 
-                var sources = current.Current.Pages.Select(page => page.Origin.SourcePageIndex).ToArray();
+                var sourcePageIndices = current.Current.Pages.Select(page => page.Origin.SourcePageIndex).ToArray();
                 var quarterTurns = current.Current.Pages.Select(page => page.Transform.ClockwiseQuarterTurns).ToArray();
                 var attempt = await service.SaveAsync(new SafeSaveRequest(
                     sourcePath, password, targetPath, explicitOverwrite, current.Current.Pages.Length,
                     source.Signatures, acknowledgedSignatureRisk, ResourceBudget.QpdfDefault,
-                    sources, quarterTurns), token);
+                    sourcePageIndices, quarterTurns), token);
                 if (!attempt.IsSuccess)
                 {
                     session.FailSave();
