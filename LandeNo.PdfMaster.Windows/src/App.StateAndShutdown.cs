@@ -449,5 +449,5 @@ public sealed partial class App : System.Windows.Application
         }
     }
 
-    private sealed partial record RenderGenerationState(long Generation, CancellationTokenSource Cancellation);
+    private sealed record RenderGenerationState(long Generation, CancellationTokenSource Cancellation);
 }
