@@ -559,8 +559,6 @@ public sealed partial class App : System.Windows.Application
             // Each selected source gets an independent, non-blocking page-1 preview. No merged
             // blank "untitled" document is created first.
             case FileDropWorkflow.Word:
-                // Each selected source gets an independent non-blocking page-1
-                // preview; no merged blank "untitled" document is created first.
                 if (!_wordConversionAvailable)
                 {
                     ShowOfficeUnavailable();
