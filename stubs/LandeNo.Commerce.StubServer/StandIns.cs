@@ -1,5 +1,5 @@
 // Stand-ins for runs on this machine: the Windows CNG device key and DPAPI do not exist here. The
-// registry's rollback floor has its stand-in in 032 already (VolatileEntitlementRollbackStore).
+// registry's rollback floor has its stand-in in LandeNo.Security.Entitlements already (VolatileEntitlementRollbackStore).
 using System.Security.Cryptography;
 using LandeNo.Pdf.Application.Abstractions;
 using LandeNo.Pdf.Domain;

@@ -1,4 +1,4 @@
-// Stand-in for WindowsSharedMemoryLeaseFactory (026) where named memory maps are not supported,
+// Stand-in for WindowsSharedMemoryLeaseFactory (LandeNo.Platform.Windows) where named memory maps are not supported,
 // as on Linux: each lease is a temporary file that the PDFium worker maps by its path (MapName).
 using LandeNo.Pdf.EngineHost.Client;
 using LandeNo.Pdf.EngineHost.Contracts;

@@ -1,4 +1,4 @@
-// Stand-in for WindowsJobSandbox (026) where Job Objects do not exist, as on Linux: it checks each
+// Stand-in for WindowsJobSandbox (LandeNo.Platform.Windows) where Job Objects do not exist, as on Linux: it checks each
 // attached worker's working set every 100 ms and kills a worker above the hard budget, and kills
 // the workers still running when it is disposed, as closing the job does.
 using System.Diagnostics;
