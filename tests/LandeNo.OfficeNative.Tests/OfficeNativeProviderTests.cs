@@ -185,15 +185,16 @@ public sealed class OfficeNativeProviderTests : IDisposable
     [Fact]
     public async Task OneConversionPerFamilyAtATime()
     {
-        var slow = Worker("echo \"start $staging\" >> '" + dir + "/order.log'\nev ownership true NONE\nsleep 0.5\nprintf '%%PDF-1.7' > \"$staging\"\necho \"end $staging\" >> '" + dir + "/order.log'\nev completed true NONE");
+        var slow = Worker("case \"$line\" in *'\"family\":\"Excel\"'*) family=Excel;; *) family=Word;; esac\necho \"start $family\" >> '" + dir + "/order.log'\nev ownership true NONE\nsleep 0.5\nprintf '%%PDF-1.7' > \"$staging\"\necho \"end $family\" >> '" + dir + "/order.log'\nev completed true NONE");
         var provider = Provider(slow);
         var results = await Task.WhenAll(
             provider.ConvertAsync(Request(Doc("1.docx"), Path.Combine(dir, "1.pdf")), CancellationToken.None),
             provider.ConvertAsync(Request(Doc("2.docx"), Path.Combine(dir, "2.pdf")), CancellationToken.None),
             provider.ConvertAsync(Request(Doc("3.xlsx"), Path.Combine(dir, "3.pdf"), OfficeFamily.Excel), CancellationToken.None));
         Assert.All(results, r => Assert.True(r.Success, r.ErrorCode));
-        var order = File.ReadAllLines(Path.Combine(dir, "order.log")).Select(l => l.Split(' ')[0]).ToArray();
+        var order = File.ReadAllLines(Path.Combine(dir, "order.log"));
         // Word runs one after another; Excel runs beside the first Word conversion.
-        Assert.Equal(new[] { "start", "start", "end", "end", "start", "end" }, order);
+        Assert.Equal(new[] { "start Word", "end Word", "start Word", "end Word" }, order.Where(l => l.EndsWith(" Word")));
+        Assert.True(Array.IndexOf(order, "start Excel") < Array.IndexOf(order, "end Word"), string.Join(", ", order));
     }
 }
