@@ -102,7 +102,7 @@ public sealed partial class App : System.Windows.Application
         {
             // Rate limiting gets its own result so the user is told to wait. Every other
             // commercial error is reported as a rejection.
-            var code2 = exception.Code == PublicCommercialErrorCode.RateLimited
+            var failureCode = exception.Code == PublicCommercialErrorCode.RateLimited
                 ? ActivationResultCode.RateLimited
                 : ActivationResultCode.Rejected;
             // On failure, the entitlement already held is read back and shown again, so a failed
@@ -110,7 +110,7 @@ public sealed partial class App : System.Windows.Application
             var current = await _productionEntitlementProvider.GetCurrentAsync(
                 CancellationToken.None);
             result = new ActivationResult(
-                code2,
+                failureCode,
                 current,
                 exception.Diagnostic);
         }
